@@ -1,6 +1,5 @@
 using System.Net;
 using System.Net.NetworkInformation;
-using ObriRo.ZvmServices.ServiceRepositoryService.Model;
 
 namespace ObriRo
 {

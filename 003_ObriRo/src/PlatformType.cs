@@ -10,6 +10,8 @@ namespace ObriRo
         /// </summary>
         VCenter = 0,
         Azure = 1,
-        AWS = 2
+        AWS = 2,
+        HyperV = 3,
+        ESXi = 4
     }
 }

@@ -55,7 +55,7 @@ namespace ObriRo.UI.ViewModels
                 }), "Retry");
                 ButtonControl cancelButtonControl = new ButtonControl(CancelCommand, "Cancel");
                 ResultViewModel resultViewModel = new ResultViewModel(m_navigationStore, false, "Validation Failed",
-                    operationResult.Message, primaryButton: retryButtonControl, optionalMessage: string.Empty,
+                    operationResult.Message, primaryButton: retryButtonControl, uninstallDisclaimer: string.Empty,
                         secondaryButton: cancelButtonControl);
                 m_navigationStore.Navigate(resultViewModel);
             }

@@ -94,34 +94,34 @@ internal class MigrationViewModel : ExecutingViewModel
     }
     /// <summary>
     /// Progress comes only from the current stage, not from measured work. For example,
-    /// UploadInternalDatabase_chunk4 always shows 59%.
+    /// UploadingInternalDatabase30Percent always shows 59%.
     /// </summary>
     void UpdateProgress()
     {
         (int percentCompleted, string message) = m_MigrationStage switch
         {
             MigrationStage.CollectingData => (0, "Collecting Data"),
-            MigrationStage.CheckIpAvailability=> (5, "Validating IP Address availability"),
-            MigrationStage.StopWindowsServices=> (10, "Stopping Windows services"),
-            MigrationStage.ApplyNewIpAddress=>(15, "Changing IP addresses"),
-            MigrationStage.BackupInternalDatabase => (35, "Backing up Internal Database"),
-            MigrationStage.UploadInternalDatabase => (50, "Uploading Internal Database"),
-            MigrationStage.UploadInternalDatabase_chunk2 => (53, "Uploading Internal Database"),
-            MigrationStage.UploadInternalDatabase_chunk3 => (56, "Uploading Internal Database"),
-            MigrationStage.UploadInternalDatabase_chunk4 => (59, "Uploading Internal Database"),
-            MigrationStage.UploadInternalDatabase_chunk5 => (62, "Uploading Internal Database"),
-            MigrationStage.UploadInternalDatabase_chunk6 => (65, "Uploading Internal Database"),
-            MigrationStage.UploadInternalDatabase_chunk7 => (68, "Uploading Internal Database"),
-            MigrationStage.UploadInternalDatabase_chunk8 => (71, "Uploading Internal Database"),
-            MigrationStage.UploadInternalDatabase_chunk9 => (74, "Uploading Internal Database"),
-            MigrationStage.UploadInternalDatabase_chunk10 => (77, "Uploading Internal Database"),
-            MigrationStage.RestoreInternalDatabase=>(80, "Restoring Internal Database"),
-            MigrationStage.UploadConfiguration=>(85, "Uploading configuration"),
-            MigrationStage.VerifyMigration=>(92, "Validating configuration"),
-            MigrationStage.ApplyTweaks => (94, "Updating tweaks"),
-            MigrationStage.StartWindowsNewServices=>(95, $"Starting {UserFacingTextHelper.GetTargetProductName(MigrationSettings.HypervisorPlatformType)} services"),
-            MigrationStage.DeleteAwsResources=>(95, "Deleting AWS resources"),
-            MigrationStage.RevertChanges=>(95, "Reverting changes"),
+            MigrationStage.ValidatingIPAddressAvailability=> (5, "Validating IP Address availability"),
+            MigrationStage.StoppingWindowsServices=> (10, "Stopping Windows services"),
+            MigrationStage.ChangingIPAddress=>(15, "Changing IP addresses"),
+            MigrationStage.BackingUpInternalDatabase => (35, "Backing up Internal Database"),
+            MigrationStage.UploadingInternalDatabase => (50, "Uploading Internal Database"),
+            MigrationStage.UploadingInternalDatabase10Percent => (53, "Uploading Internal Database"),
+            MigrationStage.UploadingInternalDatabase20Percent => (56, "Uploading Internal Database"),
+            MigrationStage.UploadingInternalDatabase30Percent => (59, "Uploading Internal Database"),
+            MigrationStage.UploadingInternalDatabase40Percent => (62, "Uploading Internal Database"),
+            MigrationStage.UploadingInternalDatabase50Percent => (65, "Uploading Internal Database"),
+            MigrationStage.UploadingInternalDatabase60Percent => (68, "Uploading Internal Database"),
+            MigrationStage.UploadingInternalDatabase70Percent => (71, "Uploading Internal Database"),
+            MigrationStage.UploadingInternalDatabase80Percent => (74, "Uploading Internal Database"),
+            MigrationStage.UploadingInternalDatabase90Percent => (77, "Uploading Internal Database"),
+            MigrationStage.RestoringInternalDatabase=>(80, "Restoring Internal Database"),
+            MigrationStage.UploadingConfiguration=>(85, "Uploading configuration"),
+            MigrationStage.PostMigrationValidations=>(92, "Validating configuration"),
+            MigrationStage.UpdatingTweaks => (94, "Updating tweaks"),
+            MigrationStage.StartingZenritoServices=>(95, $"Starting {UserFacingTextHelper.GetTargetProductName(MigrationSettings.HypervisorPlatformType)} services"),
+            MigrationStage.DeletingAwsResources=>(95, "Deleting AWS resources"),
+            MigrationStage.RevertingChanges=>(95, "Reverting changes"),
             _ => throw new ArgumentOutOfRangeException(nameof(m_MigrationStage))
         };
         // Status text changes only when the percentage changes. The last three stages all map to
@@ -140,7 +140,7 @@ internal class MigrationViewModel : ExecutingViewModel
         MigrationResult migrationResult = await RunMigration();
         // On Azure, AWS, or when network migration is skipped, the appliance keeps its own SSH
         // host address. Otherwise it takes over the Windows server's address.
-        var zvmIp = MigrationSettings.HypervisorPlatformType == PlatformType.Azure || MigrationSettings.HypervisorPlatformType == PlatformType.Aws || Tweaks.SkipNetworkMigration 
+        var zvmIp = MigrationSettings.HypervisorPlatformType == PlatformType.Azure || MigrationSettings.HypervisorPlatformType == PlatformType.AWS || Tweaks.SkipNetworkMigration 
             ? m_context.ZenritoSshCredentials.Host 
             : m_context.ZvmNetworkDetails.Host;
         var targetProduct = UserFacingTextHelper.GetTargetProductName(MigrationSettings.HypervisorPlatformType);
@@ -155,44 +155,44 @@ internal class MigrationViewModel : ExecutingViewModel
                 "Migration Completed",
                 $"Migration completed successfully. You can now access the {targetProduct} at [{zvmIp}](https://{zvmIp})",
                 zvmIp),
-            MigrationResult.SuccessWithLowTimeout => CreateResultViewModel(
+            MigrationResult.PartialSuccess => CreateResultViewModel(
                 true,
                 "Migration Completed",
                 $"Migration completed successfully. It may take a few moments for " +
                 $"{targetProduct} UI to load. If the issue persists, contact support.",
                 zvmIp),
-            MigrationResult.SuccessAwaitingAwsDeletion => CreateResultViewModel(
+            MigrationResult.DeleteAwsResourcesFailedPartialSuccess => CreateResultViewModel(
                 true,
                 "Migration Completed",
                 "Migration completed successfully. Check logs to view AWS resources that have not been deleted.",
                 zvmIp),
-            MigrationResult.DeleteInstallationServicePodError => CreateResultViewModel(
+            MigrationResult.UninstallInstallationServiceFailed => CreateResultViewModel(
                 false,
                 "Migration Failed",
                 "Failed to delete the installation service pod, please contact Ixdavan support",
                 zvmIp),
-            MigrationResult.ReassignZvmIpAddressFailed => CreateResultViewModel(
+            MigrationResult.IPAddressAlreadyInUse => CreateResultViewModel(
                 false,
                 "Migration Failed",
                 "Failed to apply the new IP address - Check that the IP address is not in use",
                 zvmIp),
-            MigrationResult.ReassignZvmIpAddressAdapterNotFoundFatal => CreateMigrationFailedViewModel(
+            MigrationResult.NetworkConfigurationFailed => CreateMigrationFailedViewModel(
                 "Migration Failed",
                 "Unable to assign ZVM Appliance with the ZVM Windows IP address"),
-            MigrationResult.UnableToConnectToSourceOrDestinationVcenters => CreateMigrationFailedViewModel(
+            MigrationResult.NetworkConfigurationValidationFailed => CreateMigrationFailedViewModel(
                 "Migration Failed",
                 "Connectivity error, unable to establish connection to VCenter or peer sites"),
-            MigrationResult.UnableToMigrateDatabase => CreateMigrationFailedViewModel(
+            MigrationResult.DataMigrationFailed => CreateMigrationFailedViewModel(
                 "Migration Failed", 
                 $"Unable to migrate {sourceProduct} data to the new {targetProduct} "),
-            MigrationResult.DatabaseQueryFailed => CreateMigrationFailedViewModel(
+            MigrationResult.DatabaseErrorAfterMigration => CreateMigrationFailedViewModel(
                 "Migration Failed",
                 "Unable to establish connection to the database after migration"),
-            MigrationResult.WindowsZvmServiceLowTimeout => CreateMigrationFailedViewModel(
+            MigrationResult.UIFailedToLoadAfterMigration => CreateMigrationFailedViewModel(
                 "Migration Ended",
                 $"{targetProduct} UI is not available yet, wait a few moments. If the issue is not resolved, " +
                 $"click Restore to restore {sourceProduct}"),
-            MigrationResult.WindowsZvmServicesDidntStop => CreateResultViewModel(
+            MigrationResult.ServicesFailedToStop => CreateResultViewModel(
                 false,
                 "Migration could not start", 
                 "Ixdavan windows services failed to stop, Please restart the Windows machine and restart the migration",
@@ -282,7 +282,7 @@ internal class MigrationViewModel : ExecutingViewModel
         {
             PlatformType.Azure => "To remove Windows ZCA, delete the VM and do not execute an uninstall operation, as it will delete the " +
                                   "VRAs and cause irreversible damage.",
-            PlatformType.Aws => GetAwsDesclaimerMessage(zenritoApplianceHost),
+            PlatformType.AWS => GetAwsDesclaimerMessage(zenritoApplianceHost),
             _ => string.Empty
         };
         return uninstallDisclaimer;
@@ -339,7 +339,7 @@ internal class MigrationViewModel : ExecutingViewModel
     /// </summary>
     private NetworkMigrationParameters? BuildNetworkMigrationParameters()
     {
-        if (MigrationSettings.HypervisorPlatformType == PlatformType.VC && !Tweaks.SkipNetworkMigration)
+        if (MigrationSettings.HypervisorPlatformType == PlatformType.VCenter && !Tweaks.SkipNetworkMigration)
         {
             // IPAddress.Parse throws on malformed input. That exception is raised inside the
             // worker and reported as MigrationResult.Error.

@@ -38,7 +38,7 @@ internal class RevertViewModel : ExecutingViewModel
         var sourceProduct = UserFacingTextHelper.GetSourceProductName(MigrationSettings.HypervisorPlatformType);
         ResultViewModel resultViewModel = revertResult switch
         {
-            RevertResult.Success => new ResultViewModel(
+            RevertResult.RevertedChangesUnknownError => new ResultViewModel(
                 m_navigationStore,
                 true,
                 "Restore Succeeded",
@@ -50,7 +50,7 @@ internal class RevertViewModel : ExecutingViewModel
                     System.Windows.Application.Current.Shutdown();
                     }),
                 "Close")),
-            RevertResult.Error => new ResultViewModel(
+            RevertResult.UnrecoverableError => new ResultViewModel(
                 m_navigationStore,
                 false,
                 "Restore Failed",
@@ -70,7 +70,7 @@ internal class RevertViewModel : ExecutingViewModel
     private async Task<RevertResult> RunRevertOperation()
     {
         // Runs the revert on a worker thread so the UI stays responsive. Exceptions become
-        // RevertResult.Error, and exactly one success or failure analytics event follows.
+        // RevertResult.UnrecoverableError, and exactly one success or failure analytics event follows.
         return await Task.Factory.StartNew(() =>
         {
             AnalyticsSender.Send("RollbackStarted");
@@ -81,10 +81,10 @@ internal class RevertViewModel : ExecutingViewModel
             }
             catch (Exception ex)
             {
-                revertResult = RevertResult.Error;
+                revertResult = RevertResult.UnrecoverableError;
                 s_logger.Error(ex, "Restore operation failed");
             }
-            AnalyticsSender.Send(revertResult == RevertResult.Success ? "RollbackSucceeded" : "RollbackFailed");
+            AnalyticsSender.Send(revertResult == RevertResult.RevertedChangesUnknownError ? "RollbackSucceeded" : "RollbackFailed");
             return revertResult;
         });
     }

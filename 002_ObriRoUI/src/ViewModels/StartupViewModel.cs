@@ -78,10 +78,10 @@ internal class StartupViewModel : ExecutingViewModel
             }
             if (AwsPlatformDetector.IsAws())
             {
-                return PlatformType.Aws;
+                return PlatformType.AWS;
             }
 
-            return PlatformType.VC;
+            return PlatformType.VCenter;
         });
     }
 
@@ -100,9 +100,9 @@ internal class StartupViewModel : ExecutingViewModel
         {
             PlatformType.Azure =>
                "https://help.ixdavan.com/bundle/Linux.ZCA.Migration.Utility.HTML.1.0/page/Linux_ZCA_Migration_Utility_Prerequisites.htm",
-            PlatformType.Aws =>
+            PlatformType.AWS =>
                 "https://help.ixdavan.com/bundle/AWS.Linux.ZCA.Migration.Utility.HTML/page/AWS_Linux_ZCA_Migration_Prerequisites.htm",
-            PlatformType.VC or _ =>
+            PlatformType.VCenter or _ =>
                 "https://help.ixdavan.com/bundle/Ixdavan.Migration.Utility.HTML.1.0/page/Migration_Utility_Prerequisites.htm",
         };
     }
@@ -112,8 +112,8 @@ internal class StartupViewModel : ExecutingViewModel
         return platformType switch
         {
             PlatformType.Azure => "Migration Utility - Azure",
-            PlatformType.Aws => "Migration Utility - AWS",
-            PlatformType.VC => "Migration Utility - VC",
+            PlatformType.AWS => "Migration Utility - AWS",
+            PlatformType.VCenter => "Migration Utility - VC",
             _ => c_commonViewTitle
         };
     }

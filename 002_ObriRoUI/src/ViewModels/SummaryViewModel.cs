@@ -67,7 +67,7 @@ internal class SummaryViewModel : ExecutingViewModel
     {
         get
         {
-            return MigrationSettings.HypervisorPlatformType == PlatformType.VC &&
+            return MigrationSettings.HypervisorPlatformType == PlatformType.VCenter &&
                    MigrationSettings.HasPeerSiteUsingDnsName;
         }
     }
@@ -76,7 +76,7 @@ internal class SummaryViewModel : ExecutingViewModel
     {
         get
         {
-            return MigrationSettings.HypervisorPlatformType == PlatformType.Aws &&
+            return MigrationSettings.HypervisorPlatformType == PlatformType.AWS &&
                 !Tweaks.AwsSshConnectWithPassword;
         }
     }
@@ -126,11 +126,11 @@ internal class SummaryViewModel : ExecutingViewModel
         // Mirrors the condition in MigrationViewModel.BuildNetworkMigrationParameters, so the
         // summary shows the IP reassignment exactly when it will run.
         ReassignIpOperationExecutionNeeded =
-            MigrationSettings.HypervisorPlatformType == PlatformType.VC &&
+            MigrationSettings.HypervisorPlatformType == PlatformType.VCenter &&
             !Tweaks.SkipNetworkMigration;
 
         IsVraUpgradeEnabled = 
-            MigrationSettings.IsUpgradeMode && MigrationSettings.HypervisorPlatformType == PlatformType.VC;
+            MigrationSettings.IsUpgradeMode && MigrationSettings.HypervisorPlatformType == PlatformType.VCenter;
 
     }
 

@@ -104,7 +104,7 @@ namespace ObriRo.Accessors
         /// Returns one (site name, version) pair per peer site. The location column is selected but
         /// not read.
         /// </summary>
-        public List<(string, Version)> GetPeerZvmVersions()
+        public List<(string Ip, Version Version)> GetPeerZvmVersions()
         {
             var results = new List<(string, Version)>();
             var connection = new SqlConnection(ConnectionString);

@@ -75,11 +75,11 @@ namespace ObriRo.Accessors
         /// Each stream must be open for reading; the safe file name is used as the script name on
         /// the appliance.
         /// </summary>
-        void UploadUpgradeScripts(IEnumerable<(string safeFileName, Stream openReadFileStream)> upgradeScripts);
+        void UploadUpgradeScripts(IEnumerable<(string FilePath, Stream FileStream)> upgradeScripts);
 
         byte[] GetPeerSitePublicKey(string hostAddress, int port);
 
-        (Version ZvmVersion, string zvmVersionInformation) GetVersionInformationFromZvmDatabase(bool isExternalDb);
+        (Version version, string branch) GetVersionInformationFromZvmDatabase(bool isExternalDb);
 
         /// <summary>
         /// A hash of the key lets it be compared without reading the key itself.
@@ -102,9 +102,9 @@ namespace ObriRo.Accessors
 
         bool IsZvmLogsFolderEmpty();
 
-        (bool, string) RunAzurePreUpgradeValidations();
+        (bool Success, string Error) RunAzurePreUpgradeValidations();
 
-        (bool, string) RunAwsPreUpgradeValidations();
+        (bool Success, string Error) RunAwsPreUpgradeValidations();
 
         /// <summary>
         /// Takes the appliance version because certificate refresh depends on it.

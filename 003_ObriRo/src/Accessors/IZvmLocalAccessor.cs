@@ -48,7 +48,7 @@ namespace ObriRo.Accessors
         /// </summary>
         IDbAccessor GetDatabaseAccessor();
 
-        (Version, string) GetZvmVersionInformation();
+        (Version version, string branch) GetZvmVersionInformation();
 
         VCenterConnectionSettings ReadVCenterConnectionSettings();
 

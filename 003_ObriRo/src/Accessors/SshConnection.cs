@@ -114,7 +114,7 @@ namespace ObriRo.Accessors
 
             result = command.Result;
             error = command.Error;
-            return command.ExitStatus;
+            return command.ExitStatus ?? -1;
         }
 
         public void UploadFile(Stream fileStream, string remotePath)

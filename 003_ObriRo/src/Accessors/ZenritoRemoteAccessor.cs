@@ -1041,7 +1041,7 @@ namespace ObriRo.Accessors
         }
 
 
-        public (Version version, string name) GetVersionInformationFromZvmDatabase(bool isExternalDb)
+        public (Version version, string branch) GetVersionInformationFromZvmDatabase(bool isExternalDb)
         {
             UploadWorker();
 

@@ -1,24 +1,22 @@
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using NLog;
+using Microsoft.Extensions.Logging;
 using System;
 
 namespace ObriRo.Helpers
 {
     public static class ArtifactsFileReader
     {
-        private static readonly Logger s_logger = LogManager.GetCurrentClassLogger();
-
-        public static Version GetApplianceVersion(string artifactsJson)
+        public static Version GetApplianceVersion(string artifactsJson, ILogger logger)
         {
-            JObject artifactsObject = ParseArtifactsFile(artifactsJson);
+            JObject artifactsObject = ParseArtifactsFile(artifactsJson, logger);
 
             if (artifactsObject == null)
             {
                 return null;
             }
 
-            string versionStr = ExtractApplianceVersionString(artifactsObject);
+            string versionStr = ExtractApplianceVersionString(artifactsObject, logger);
 
             if (string.IsNullOrEmpty(versionStr))
             {
@@ -33,16 +31,16 @@ namespace ObriRo.Helpers
             }
             else
             {
-                s_logger.Error($"Failed to parse version: {versionStr}");
+                logger.LogError($"Failed to parse version: {versionStr}");
                 return null;
             }
         }
 
-        private static string ExtractApplianceVersionString(JObject artifactsObject)
+        private static string ExtractApplianceVersionString(JObject artifactsObject, ILogger logger)
         {
             if (!artifactsObject.ContainsKey("Build_Number"))
             {
-                s_logger.Error("Artifacts JSON does not contain Build_Number key");
+                logger.LogError("Artifacts JSON does not contain Build_Number key");
                 return null;
             }
 
@@ -58,7 +56,7 @@ namespace ObriRo.Helpers
             return buildNumberValue.Value as string;
         }
 
-        private static JObject ParseArtifactsFile(string json)
+        private static JObject ParseArtifactsFile(string json, ILogger logger)
         {
             JObject artifactsObject;
 
@@ -70,7 +68,7 @@ namespace ObriRo.Helpers
             }
             catch
             {
-                s_logger.Error($"Failed to deserialize the provided JSON input: {json}");
+                logger.LogError($"Failed to deserialize the provided JSON input: {json}");
                 return null;
             }
 

@@ -3,7 +3,6 @@ using System.Net;
 using System.Net.NetworkInformation;
 using ObriRo.Accessors;
 using ObriRo.Helpers;
-using ObriRo.ServiceManagers;
 using ObriRo.Validators;
 
 namespace ObriRo.Managers

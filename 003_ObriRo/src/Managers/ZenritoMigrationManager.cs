@@ -58,7 +58,7 @@ namespace ObriRo.Managers
             // vCenter settings are read only for VMware when that validation is enabled. Otherwise
             // they stay null, and the network validator only asks for them under the same
             // condition.
-            if (MigrationSettings.HypervisorPlatformType == PlatformType.VMWare &&
+            if (MigrationSettings.HypervisorPlatformType == PlatformType.VCenter &&
                 !Tweaks.SkipVCenterConnectivityValidation)
             {
                 vCenterConnectionSettings = zvmLocalAccessor.ReadVCenterConnectionSettings();
@@ -81,7 +81,7 @@ namespace ObriRo.Managers
 
             var zvmVersion = zvmLocalAccessor.GetZvmVersionInformation();
 
-            if (MigrationSettings.HypervisorPlatformType == PlatformType.VMWare &&
+            if (MigrationSettings.HypervisorPlatformType == PlatformType.VCenter &&
                 !Tweaks.SkipNetworkMigration)
             {
                 migrationStage = MigrationStage.ValidatingIPAddressAvailability;
@@ -111,12 +111,12 @@ namespace ObriRo.Managers
             // version, including anything above 10, selects Docker Compose.
             var platformToDeploy = MigrationSettings.LinuxZvmServiceVersion.Major == 10
                 ? ZenritoDeploymentPlatform.Kubernetes
-                : ZenritoDeploymentPlatform.DockerCompose;
+                : ZenritoDeploymentPlatform.Docker;
 
             IZenritoRemoteAccessor zenritoRemoteAccessor = new ZenritoRemoteAccessor(sshConnection, platformToDeploy);
 
             var peerSiteAddressesToUpdate = new List<KeyValuePair<Guid, string>>();
-            if (MigrationSettings.HypervisorPlatformType == PlatformType.VMWare)
+            if (MigrationSettings.HypervisorPlatformType == PlatformType.VCenter)
             {
                 if (MigrationSettings.ReplacePeerSiteDnsNameWithIPAddress)
                 {
@@ -365,7 +365,7 @@ namespace ObriRo.Managers
         /// </summary>
         public RevertResult RevertMigration()
         {
-            if (MigrationSettings.HypervisorPlatformType == PlatformType.VMWare && !Tweaks.SkipNetworkMigration)
+            if (MigrationSettings.HypervisorPlatformType == PlatformType.VCenter && !Tweaks.SkipNetworkMigration)
             {
                 if (!RevertNetworkChanges(m_networkConfigurator))
                 {

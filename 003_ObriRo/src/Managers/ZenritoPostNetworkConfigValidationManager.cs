@@ -28,7 +28,7 @@ namespace ObriRo.Managers
         {
             var validators = new List<IValidator>();
 
-            if (MigrationSettings.HypervisorPlatformType == PlatformType.VMWare &&
+            if (MigrationSettings.HypervisorPlatformType == PlatformType.VCenter &&
                 !Tweaks.SkipVCenterConnectivityValidation)
             {
                 // m_vCenterConnectionSettings is non-null here only because the manager reads the

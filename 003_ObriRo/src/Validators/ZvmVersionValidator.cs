@@ -3,7 +3,6 @@ using System.IO;
 using System.Security;
 using NLog;
 using ObriRo.Accessors;
-using ObriRo.BusinessLogic;
 using ObriRo.Exceptions;
 using ObriRo.Helpers;
 using ObriRo.Utilities;

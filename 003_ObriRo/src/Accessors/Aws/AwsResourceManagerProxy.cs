@@ -11,7 +11,6 @@ using Amazon.Util;
 using NLog;
 using ObriRo.Accessors.Aws.AwsCompute;
 using ObriRo.Accessors.Aws.AwsStorage;
-using ObriRo.OperationSystem;
 using ObriRo.Helpers;
 using Filter = Amazon.EC2.Model.Filter;
 
@@ -28,7 +27,8 @@ namespace ObriRo.Accessors.Aws
         public AmazonEC2Client CreateAmazonEc2Client(RegionEndpoint region)
         {
             // Timeout and retry count come from Tweaks, and every client this class creates shares
-            // them.
+            // them. Responses keep empty collections instead of null (the SDK v4 default).
+            AWSConfigs.InitializeCollections = true;
             var config = new AmazonEC2Config { Timeout = TimeSpan.FromSeconds(Tweaks.AwsTimeoutInSec), MaxErrorRetry = Tweaks.AwsMaxErrorRetry, RegionEndpoint = region };
             try
             {
@@ -47,6 +47,7 @@ namespace ObriRo.Accessors.Aws
         public AmazonS3Client CreateAmazonS3Client(RegionEndpoint region)
         {
             // Uses the same timeout and retry settings as the EC2 client.
+            AWSConfigs.InitializeCollections = true;
             var config = new AmazonS3Config { Timeout = TimeSpan.FromSeconds(Tweaks.AwsTimeoutInSec), MaxErrorRetry = Tweaks.AwsMaxErrorRetry, RegionEndpoint = region };
             try
             {

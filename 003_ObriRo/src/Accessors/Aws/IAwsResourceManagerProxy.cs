@@ -7,6 +7,9 @@ using Amazon.S3;
 
 namespace ObriRo.Accessors.Aws
 {
+    /// <summary>
+    /// Creates AWS clients for a region and looks up instances by private IP.
+    /// </summary>
     public interface IAwsResourceManagerProxy
     {
         /// <summary>

@@ -14,8 +14,12 @@ internal interface IAwsComputeProxy
 
     bool DeleteSecurityGroupsByName(string securityGroupName);
 
-    List<string> FilterLiveInstances(List<Tuple<string, List<string>>> filters);
+    List<string> FilterLiveInstances(List<Tuple<string, List<string>>> tagsFilter);
 
+    /// <summary>
+    /// Instances listed in the second list have API termination protection turned off before
+    /// they are destroyed.
+    /// </summary>
     bool DestroyVMs(List<string> vmIds, List<string> vmIdsToDisableApiTermination);
 
     List<string> GetSecurityGroupsByInstanceIds(List<string> instanceIds);

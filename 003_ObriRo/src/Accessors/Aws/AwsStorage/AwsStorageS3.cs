@@ -66,10 +66,10 @@ namespace ObriRo.Accessors.Aws.AwsStorage
 
                     ListObjectsResponse res = m_s3Client.ListObjectsAsync(listRequest).Result;
 
-                    var cur = res.S3Objects.Select(s3Object => StorageObject.CreateAsFile(s3Object.Key, s3Object.Size, s3Object.LastModified)).ToList();
+                    var cur = res.S3Objects.Select(s3Object => StorageObject.CreateAsFile(s3Object.Key, s3Object.Size ?? 0, s3Object.LastModified ?? DateTime.MinValue)).ToList();
                     objects.AddRange(cur);
 
-                    truncated = res.IsTruncated;
+                    truncated = res.IsTruncated ?? false;
                     // NextMarker is only returned when a delimiter is set, so with a null
                     // delimiter the marker stays null.
                     marker = res.NextMarker;

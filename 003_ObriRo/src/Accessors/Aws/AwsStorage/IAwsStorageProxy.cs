@@ -8,4 +8,10 @@ namespace ObriRo.Accessors.Aws.AwsStorage
         /// </summary>
         bool DeleteStorageObjects(string storageName, string relativePathInStorage);
     }
+
+    public enum StorageObjectKind
+    {
+        File,
+        Directory,
+    }
 }

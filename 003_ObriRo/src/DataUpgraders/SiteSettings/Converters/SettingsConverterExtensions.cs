@@ -11,7 +11,7 @@ namespace ObriRo.DataUpgraders.SiteSettings.Converters
         /// bool.ToString gives "True" or "False". It is lowercased here so every boolean setting
         /// reaches the service as "true" or "false".
         /// </summary>
-        public static SetSettingItemModel Create(string section, string name, bool value)
+        public static SetSettingItemModel Create(this string section, string name, bool value)
         {
             return new SetSettingItemModel
             {

@@ -1,0 +1,40 @@
+using System;
+using System.IO;
+using System.Threading.Tasks;
+using ApplianceHttpsStandIn;
+using Xunit;
+
+namespace ObriRo.Worker.Tests
+{
+    [Collection(ApplianceHttpsStandInCollection.Name)]
+    public class VCenterConnectivityTests
+    {
+        private const string c_userName = "administrator@vsphere.local";
+
+        [Theory]
+        [InlineData("localhost", true, 0, "")]
+        [InlineData("localhost", false, 1, "Failed to connect to VCenter, Cannot complete login due to an incorrect user name or password. (InvalidLoginFault)")]
+        [InlineData("localhost:1", true, 1, "Failed to connect to VCenter, Connection refused")]
+        public async Task TestVCenterConnectivityLogsInWithoutLoggingThePassword(string host, bool rightPassword, int expectedExitCode, string expectedError)
+        {
+            string password = "Vc-" + Guid.NewGuid();
+            await using StandInServer server = await StandInServer.StartAsync(new StandInConfiguration { VCenterUserName = c_userName, VCenterPassword = password });
+            string sentPassword = rightPassword ? password : "Wrong-" + Guid.NewGuid();
+
+            var (exitCode, _, error) = WorkerProcess.Run("test_vcenter_connectivity", host, c_userName, sentPassword, "10");
+
+            Assert.Equal(expectedExitCode, exitCode);
+            Assert.StartsWith(expectedError, error);
+            Assert.DoesNotContain(sentPassword, File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "logs", "ObriRo.Worker.log")));
+        }
+
+        [Fact]
+        public void TestVCenterConnectivityNeedsHostUserAndPassword()
+        {
+            var (exitCode, output, _) = WorkerProcess.Run("test_vcenter_connectivity", "localhost", c_userName);
+
+            Assert.Equal(2, exitCode);
+            Assert.Equal("Missing arguments" + Environment.NewLine, output);
+        }
+    }
+}

@@ -1,0 +1,83 @@
+using System.IO;
+using System.Threading.Tasks;
+using ApplianceHttpsStandIn;
+using Xunit;
+
+namespace ObriRo.Worker.Tests
+{
+    [Collection(ApplianceHttpsStandInCollection.Name)]
+    public class ZvmRestApiCommandsTests
+    {
+        [Fact]
+        public async Task UpgradeVraAsksToUpgradeTheInstalledVras()
+        {
+            var configuration = new StandInConfiguration
+            {
+                Vras =
+                {
+                    new Vra { Link = { Identifier = "vra-1" }, VraName = "Z-VRA-esx1", Status = "Installed", VraVersion = "10.0.40" },
+                    new Vra { Link = { Identifier = "vra-2" }, VraName = "Z-VRA-esx2", Status = "NotInstalled" },
+                    new Vra { Link = { Identifier = "vra-3" }, VraName = "Z-VRA-esx3", Status = "Installed", VraVersion = "10.0.30" }
+                }
+            };
+            await using StandInServer server = await StandInServer.StartAsync(configuration);
+
+            var (exitCode, output, _) = WorkerProcess.Run("upgrade_vra");
+
+            Assert.Equal(0, exitCode);
+            Assert.Matches("^Task identifier: [0-9a-f-]{36}$", output);
+            Assert.Equal(new[] { "vra-1", "vra-3" }, Assert.Single(server.UpgradeRequests));
+        }
+
+        [Fact]
+        public async Task UpgradeVraFailsWithoutTheKeycloakSecrets()
+        {
+            await using StandInServer server = await StandInServer.StartAsync(new StandInConfiguration());
+            Directory.Move(StandInSetup.c_secretsDirectory, StandInSetup.c_secretsDirectory + ".moved");
+            try
+            {
+                var (exitCode, _, error) = WorkerProcess.Run("upgrade_vra");
+
+                Assert.Equal(1, exitCode);
+                Assert.StartsWith($"Failed to retrieve keycloak token, keycloak file {StandInSetup.c_clientIdFile} is not ready yet", error);
+                Assert.Empty(server.UpgradeRequests);
+            }
+            finally
+            {
+                Directory.Move(StandInSetup.c_secretsDirectory + ".moved", StandInSetup.c_secretsDirectory);
+            }
+        }
+
+        [Theory]
+        [InlineData("run_azure_pre_upgrade_validations", null, "AWS: no S3 endpoint", 0, "")]
+        [InlineData("run_azure_pre_upgrade_validations", "Azure: no managed identity", null, 1, "Azure: no managed identity")]
+        [InlineData("run_aws_pre_upgrade_validations", "Azure: no managed identity", null, 0, "")]
+        [InlineData("run_aws_pre_upgrade_validations", null, "AWS: no S3 endpoint", 1, "AWS: no S3 endpoint")]
+        public async Task PreUpgradeValidationsPrintTheFailuresOfTheirPlatform(string command, string azureFailures, string awsFailures, int expectedExitCode, string expectedOutput)
+        {
+            await using StandInServer server = await StandInServer.StartAsync(new StandInConfiguration
+            {
+                AzurePreUpgradeValidationFailures = azureFailures,
+                AwsPreUpgradeValidationFailures = awsFailures
+            });
+
+            var (exitCode, output, _) = WorkerProcess.Run(command);
+
+            Assert.Equal(expectedExitCode, exitCode);
+            Assert.Equal(expectedOutput, output);
+        }
+
+        [Theory]
+        [InlineData("upgrade_vra")]
+        [InlineData("run_azure_pre_upgrade_validations")]
+        [InlineData("run_aws_pre_upgrade_validations")]
+        public void CommandsFailWhenTheStandInIsStopped(string command)
+        {
+            var (exitCode, output, error) = WorkerProcess.Run(command);
+
+            Assert.Equal(1, exitCode);
+            Assert.Empty(output);
+            Assert.StartsWith("Failed to retrieve keycloak token, Connection refused", error);
+        }
+    }
+}
