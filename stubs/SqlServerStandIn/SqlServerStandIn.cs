@@ -484,8 +484,9 @@ namespace SqlServerStandIn
         {
             return declaredType.Trim('[', ']', ' ').ToLowerInvariant() switch
             {
-                "int" => (c_intN, 4),
-                "bigint" or "integer" => (c_intN, 8),
+                // T-SQL's INTEGER is int, and SQLite names a computed integer (e.g. COUNT(*)) INTEGER.
+                "int" or "integer" => (c_intN, 4),
+                "bigint" => (c_intN, 8),
                 "bit" => (c_bitN, 1),
                 "float" or "real" => (c_floatN, 8),
                 "uniqueidentifier" => (c_guid, 16),

@@ -115,7 +115,7 @@ GO
             string script = WriteScript(c_script);
 
             Assert.Equal(0, WorkerProcess.Run("execute_sql_script_file", script).ExitCode);
-            Assert.Equal(1L, Query("SELECT COUNT(*) FROM PeerSiteStorageObject"));
+            Assert.Equal(1, Query("SELECT COUNT(*) FROM PeerSiteStorageObject"));
             Assert.Equal(80, Query("SELECT HttpPort FROM ZvmCommunicationSettingsStorageObject"));
         }
 
@@ -200,7 +200,7 @@ GO
             Query("UPDATE TweaksStorageObject SET [Value] = 'false'");
             Assert.Equal(0, WorkerProcess.Run("update_tweaks").ExitCode);
             Assert.Equal("true", Query($"SELECT [Value] FROM [TweaksStorageObject] WHERE [Name] = '{c_tweakName}'"));
-            Assert.Equal(1L, Query("SELECT COUNT(*) FROM TweaksStorageObject"));
+            Assert.Equal(1, Query("SELECT COUNT(*) FROM TweaksStorageObject"));
         }
 
         [Fact]

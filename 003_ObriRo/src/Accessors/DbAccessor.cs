@@ -127,7 +127,7 @@ namespace ObriRo.Accessors
                         while (reader.Read()) // peer sites
                         {
                             // Falls back to "N/A" when the site name is null.
-                            var peerSiteName = reader.GetFieldValue<string>(0) ?? "N/A";
+                            var peerSiteName = reader.IsDBNull(0) ? "N/A" : reader.GetFieldValue<string>(0);
                             int major = reader.GetFieldValue<int>(2);
                             int minor = reader.GetFieldValue<int>(3);
                             int update = reader.GetFieldValue<int>(4);
