@@ -34,9 +34,9 @@ namespace ObriRo.UI.ViewModels
             StartRevertCommand = new RelayCommand(StartRevert);
             mNavigationStore = navigationStore;
             mMigrationManager = migrationManager;
-            // IP reassignment applies only to Azure, and only when network migration was not
+            // IP reassignment applies only to vCenter, and only when network migration was not
             // skipped.
-            ReassignIpOperationExecutionNeeded = MigrationSettings.HypervisorPlatformType == PlatformType.Azure && !Tweaks.SkipNetworkMigration;
+            ReassignIpOperationExecutionNeeded = MigrationSettings.HypervisorPlatformType == PlatformType.VCenter && !Tweaks.SkipNetworkMigration;
             // The uninstall disclaimer is shown only for ESXi and AWS.
             ShowZenritoUninstallDisclaimer = MigrationSettings.HypervisorPlatformType == PlatformType.ESXi || MigrationSettings.HypervisorPlatformType == PlatformType.AWS;
         }

@@ -433,13 +433,13 @@ namespace ObriRo.Managers
         }
 
         /// <summary>
-        /// IxdavanZvm is set back to Automatic but is not started here. Only IxdavanVba and the
-        /// connector are started directly.
+        /// Starts the services that StopServicesAndDisableAutomaticStart stopped, IxdavanZvm and
+        /// the connector, and sets all three back to Automatic.
         /// </summary>
         private void StartServicesAndSetAutomaticStart()
         {
-            s_logger.Info("Starting IxdavanVba service");
-            WindowsServiceHelper.StartService(c_vbaServiceName);
+            s_logger.Info("Starting IxdavanZvm service");
+            WindowsServiceHelper.StartService(c_zvmServiceName);
 
             s_logger.Info("Starting IxdavanOnlineServicesConnector service");
             WindowsServiceHelper.StartService(c_IxdavanOnlineServicesConnectorServiceName);

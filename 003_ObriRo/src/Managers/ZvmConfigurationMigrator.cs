@@ -467,9 +467,9 @@ namespace ObriRo.Managers
             else
             {
                 s_logger.Info("External database is being used");
-                // The clone name is applied only in upgrade mode. A same-version clone made in
-                // Migrate keeps the old name here.
-                if (MigrationSettings.IsUpgradeMode && !Tweaks.SkipExternalDatabaseCloning)
+                // The appliance uses the clone made in Migrate, in upgrade mode or on a same-version
+                // migration, so the Windows ZVM's own database stays as it was.
+                if (m_newExternalDbName != null)
                 {
                     m_storagePropertiesXml = StoragePropertiesHelper.UpdateDatabaseName(m_storagePropertiesXml, m_newExternalDbName);
                 }
