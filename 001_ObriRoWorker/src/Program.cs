@@ -26,7 +26,7 @@ namespace ObriRo.Worker
             // log.
             if (IsCommandWithSensitiveData(args[0]))
             {
-                logger.Info($"ObriRo.Worker started with a command that contains sensitive information, Version: {version}");
+                logger.Info($"ObriRo.Worker started with the command {args[0]}, which contains sensitive information, Version: {version}");
             }
             else
             {

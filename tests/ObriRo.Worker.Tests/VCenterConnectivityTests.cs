@@ -25,7 +25,9 @@ namespace ObriRo.Worker.Tests
 
             Assert.Equal(expectedExitCode, exitCode);
             Assert.StartsWith(expectedError, error);
-            Assert.DoesNotContain(sentPassword, File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "logs", "ObriRo.Worker.log")));
+            string log = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "logs", "ObriRo.Worker.log"));
+            Assert.Contains("started with the command test_vcenter_connectivity,", log);
+            Assert.DoesNotContain(sentPassword, log);
         }
 
         [Fact]
