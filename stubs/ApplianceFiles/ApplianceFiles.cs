@@ -42,7 +42,10 @@ namespace ApplianceFiles
             return 0;
         }
 
-        public static void Write(string root, string server, string database, string user, string password, byte[] key)
+        /// <summary>
+        /// The certificate is valid for ten years, or until notAfter where given.
+        /// </summary>
+        public static void Write(string root, string server, string database, string user, string password, byte[] key, DateTimeOffset? notAfter = null)
         {
             string secrets = Directory.CreateDirectory(Path.Combine(root, "Secrets")).FullName;
             Directory.CreateDirectory(Path.Combine(root, "certs"));
@@ -50,7 +53,7 @@ namespace ApplianceFiles
 
             using RSA rsa = RSA.Create(2048);
             var request = new CertificateRequest("CN=data-protector", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
-            using X509Certificate2 created = request.CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddYears(10));
+            using X509Certificate2 created = request.CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), notAfter ?? DateTimeOffset.Now.AddYears(10));
             byte[] pfx = created.Export(X509ContentType.Pfx, c_certificatePassword);
             File.WriteAllBytes(Path.Combine(root, "certs", "data_protector_certificate.pfx"), pfx);
 
@@ -65,7 +68,7 @@ namespace ApplianceFiles
             serviceCollection.AddDataProtection()
                 .ProtectKeysWithCertificate(certificate)
                 .PersistKeysToFileSystem(new DirectoryInfo(secrets))
-                .SetDefaultKeyLifetime(certificate.NotAfter - DateTime.Now);
+                .SetDefaultKeyLifetime(TimeSpan.FromDays(Math.Max(7, (certificate.NotAfter - DateTime.Now).TotalDays)));
             IDataProtector protector = serviceCollection.BuildServiceProvider()
                 .GetRequiredService<IDataProtectionProvider>()
                 .CreateProtector(c_purpose);

@@ -92,6 +92,24 @@ GO
         }
 
         [Fact]
+        public void GetDbEncryptKeyHashReadsTheKeyWhenTheCertificateExpiresWithinAWeek()
+        {
+            byte[] key = Encoding.UTF8.GetBytes(ApplianceFilesFixture.Key);
+            ApplianceSetup.Write(AppContext.BaseDirectory, $"127.0.0.1,{m_files.Port}", "zvm", ApplianceFilesFixture.User, ApplianceFilesFixture.Password, key, DateTimeOffset.Now.AddDays(3));
+            try
+            {
+                var (exitCode, output, _) = WorkerProcess.Run("get_db_encrypt_key_hash");
+
+                Assert.Equal(0, exitCode);
+                Assert.Equal(Convert.ToHexString(SHA256.HashData(key)), output);
+            }
+            finally
+            {
+                ApplianceSetup.Write(AppContext.BaseDirectory, $"127.0.0.1,{m_files.Port}", "zvm", ApplianceFilesFixture.User, ApplianceFilesFixture.Password, key);
+            }
+        }
+
+        [Fact]
         public void GetDbEncryptKeyHashFailsWithoutDbDat()
         {
             string dbDat = Path.Combine(AppContext.BaseDirectory, "Secrets", "db.dat");

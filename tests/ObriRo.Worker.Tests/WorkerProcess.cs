@@ -11,11 +11,23 @@ namespace ObriRo.Worker.Tests
     {
         public static (int ExitCode, string Output, string Error) Run(params string[] args)
         {
+            return RunWithHome(null, args);
+        }
+
+        /// <summary>
+        /// Runs the Worker with another home directory, whose .NET certificate stores are then the Worker's.
+        /// </summary>
+        public static (int ExitCode, string Output, string Error) RunWithHome(string home, params string[] args)
+        {
             var startInfo = new ProcessStartInfo("dotnet")
             {
                 RedirectStandardOutput = true,
                 RedirectStandardError = true
             };
+            if (home != null)
+            {
+                startInfo.Environment["HOME"] = home;
+            }
             startInfo.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "ObriRo.Worker.dll"));
             foreach (string arg in args)
             {

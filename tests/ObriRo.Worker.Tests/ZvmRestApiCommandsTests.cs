@@ -30,6 +30,30 @@ namespace ObriRo.Worker.Tests
         }
 
         [Fact]
+        public async Task UpgradeVraRefusesACertificateThatThisMachineDoesNotTrust()
+        {
+            var configuration = new StandInConfiguration
+            {
+                Vras = { new Vra { Link = { Identifier = "vra-1" }, VraName = "Z-VRA-esx1", Status = "Installed", VraVersion = "10.0.40" } }
+            };
+            await using StandInServer server = await StandInServer.StartAsync(configuration);
+            // A home without the .NET root store that the setup added the stand-in's certificate to.
+            string home = Directory.CreateTempSubdirectory("obriro-home-").FullName;
+            try
+            {
+                var (exitCode, _, error) = WorkerProcess.RunWithHome(home, "upgrade_vra");
+
+                Assert.Equal(1, exitCode);
+                Assert.StartsWith("Failed to retrieve keycloak token, The SSL connection could not be established", error);
+                Assert.Empty(server.UpgradeRequests);
+            }
+            finally
+            {
+                Directory.Delete(home, true);
+            }
+        }
+
+        [Fact]
         public async Task UpgradeVraFailsWithoutTheKeycloakSecrets()
         {
             await using StandInServer server = await StandInServer.StartAsync(new StandInConfiguration());

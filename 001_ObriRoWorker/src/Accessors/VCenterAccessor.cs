@@ -24,7 +24,7 @@ namespace ObriRo.Worker.Accessors
         public bool TestVCenterConnectivity(out Exception exception)
         {
             string host = "https://" + m_hostAddress + "/sdk";
-            HttpClient client = GetHttpClient();
+            using HttpClient client = GetHttpClient();
             client.Timeout = TimeSpan.FromSeconds(m_timeoutInSeconds);
             var service = new VimService(host, client);
             var SIc = new ManagedObjectReference();

@@ -1,4 +1,5 @@
 using System.Net.Http;
+using System.Net.Security;
 
 namespace ObriRo.Worker.Helpers
 {
@@ -22,7 +23,7 @@ namespace ObriRo.Worker.Helpers
                     httpRequestMessage,
                     x509Certificate2,
                     x509Chain,
-                    sslPolicyErrors) => { return true; }
+                    sslPolicyErrors) => { return sslPolicyErrors == SslPolicyErrors.None; }
             };
         }
     }

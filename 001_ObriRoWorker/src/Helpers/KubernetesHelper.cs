@@ -52,7 +52,7 @@ namespace ObriRo.Worker.Helpers
         {
             var startInfo = new ProcessStartInfo() { FileName = Microk8sPath, Arguments = command };
 
-            var microk8sProcess = new Process() { StartInfo = startInfo };
+            using var microk8sProcess = new Process() { StartInfo = startInfo };
             microk8sProcess.StartInfo.UseShellExecute = false;
             microk8sProcess.StartInfo.RedirectStandardOutput = true;
             microk8sProcess.StartInfo.RedirectStandardError = true;

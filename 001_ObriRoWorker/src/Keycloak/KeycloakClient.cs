@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Net.Http;
 using System.Threading.Tasks;
 using Ixdavan.Infrastructure.Utils.Threading;
 using Ixdavan.ZkeycloakSdk.JwtBearer;
@@ -12,8 +13,9 @@ namespace ObriRo.Worker.Keycloak
     {
         public static string GetToken()
         {
+            using HttpClient httpClient = HttpClientHelper.CreateHttpClient();
             ZkeycloakToken tokenResource = AsyncHelper.RunSync(async () => await new ZkeycloakTokenRequest()
-                .WithHttpClient(HttpClientHelper.CreateHttpClient())
+                .WithHttpClient(httpClient)
                 .WithTimeout(TimeSpan.FromSeconds(10))
                 .WithIxdavanRealmToken("https://localhost/auth", null)
                 .WithSignedJwtClient(new ZApplianceClientRepository(), null)

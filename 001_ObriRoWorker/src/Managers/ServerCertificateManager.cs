@@ -77,7 +77,7 @@ namespace ObriRo.Worker.Managers
             byte[] publicKey = null;
             // The callback records the key and then always rejects the certificate. That aborts
             // the request after the handshake, so no HTTP exchange takes place.
-            HttpClient httpClient = new HttpClient(new HttpClientHandler
+            using HttpClient httpClient = new HttpClient(new HttpClientHandler
             {
                 SslProtocols = sslProtocols,
                 ServerCertificateCustomValidationCallback = ((httpRequestMessage, cert, cetChain, policyErrors) =>

@@ -27,9 +27,13 @@ namespace ObriRo.Worker.Managers
             string password = args[3];
             int timeout = 100;
 
-            if (args.Length >= 5)
+            if (args.Length >= 5 && !int.TryParse(args[4], out timeout))
             {
-                timeout = int.Parse(args[4]); 
+                string message = $"Invalid arguments";
+                s_logger.Error(message);
+                Console.WriteLine(message);
+
+                return ExitCode.InvalidArguments;
             }
 
             s_logger.Info($"Testing VCenter connectivity using Host address: {hostAddress}, username: {username}, password: ********");

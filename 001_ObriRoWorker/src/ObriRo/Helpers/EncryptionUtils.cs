@@ -19,6 +19,8 @@ namespace ObriRo.Helpers
         /// </summary>
         private const string c_defaultCertificatePassword = "<certificate-password>";
         private const string c_defaultEncryptorPurposeString = "EncryptSensitiveData";
+        // The shortest key lifetime that Data Protection accepts.
+        private static readonly TimeSpan s_minimumKeyLifetime = TimeSpan.FromDays(7);
 
         /// <summary>
         /// Builds a protector bound to the purpose string, so only data protected under the same
@@ -54,11 +56,14 @@ namespace ObriRo.Helpers
             DirectoryInfo secretsDirectory = new DirectoryInfo(secretsDirectoryPath);
 
             var serviceCollection = new ServiceCollection();
+            // Keys live until the certificate expires, but never less than the minimum, so a certificate
+            // that has expired or expires within a week still opens the key ring.
+            TimeSpan keyLifetime = DateTime.Parse(certificate.GetExpirationDateString()) - DateTime.Now;
 
             serviceCollection.AddDataProtection()
                 .ProtectKeysWithCertificate(certificate)
                 .PersistKeysToFileSystem(secretsDirectory)
-                .SetDefaultKeyLifetime(DateTime.Parse(certificate.GetExpirationDateString()) - DateTime.Now);
+                .SetDefaultKeyLifetime(keyLifetime < s_minimumKeyLifetime ? s_minimumKeyLifetime : keyLifetime);
 
             var services = serviceCollection.BuildServiceProvider();
 

@@ -76,8 +76,9 @@ namespace ObriRo.Helpers
                 string connectionString = $"Server={serverHostAddress};Database={databaseName};User Id={userName};Password={dbPassword};";
 
                 // The password is masked before logging. Because Replace is used, every occurrence
-                // of the password text is masked, even one appearing elsewhere in the string.
-                s_logger.Info("connectionString: " + connectionString.Replace(dbPassword, "***"));
+                // of the password text is masked, even one appearing elsewhere in the string; an
+                // empty password has nothing to mask.
+                s_logger.Info("connectionString: " + (dbPassword.Length == 0 ? connectionString : connectionString.Replace(dbPassword, "***")));
 
                 return connectionString;
             }
