@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
+using System.Net.NetworkInformation;
 using ObriRo.Accessors;
 using ObriRo.Common;
 using ObriRo.Exceptions;
@@ -67,6 +69,16 @@ namespace ObriRo.Tests
 
             Assert.Equal(valid, result.IsValid);
             Assert.Contains(valid ? "" : "you must execute the NIC reassignment script", result.ErrorMessage);
+        }
+
+        [Fact]
+        public void PublicCloudZcaPrimaryNicDetachedValidator_PassesAnInterfaceWithoutIPv4()
+        {
+            using var database = new StandInDatabase(c_siteConfiguration + "INSERT INTO [SiteConfigurationStorageObject] VALUES (NULL, N'Azure', N'None', N'10.0.0.5');");
+
+            ValidationResult result = new PublicCloudZcaPrimaryNicDetachedValidator(LocalZvm(database.Accessor), new List<NetworkInterface> { new InterfaceWithoutIPv4() }).Validate();
+
+            Assert.True(result.IsValid);
         }
 
         [Theory]

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Data.SqlClient;
 using System.IO;
 using System.Linq;
+using System.Net.NetworkInformation;
 using System.Reflection;
 using ObriRo.Accessors;
 using SqlServerStandIn;
@@ -33,6 +34,34 @@ namespace ObriRo.Tests
             return m_answers.TryGetValue(method.Name, out var answer)
                 ? answer(args)
                 : throw new NotImplementedException($"{typeof(T).Name}.{method.Name} was not expected");
+        }
+    }
+
+    /// <summary>
+    /// An active network interface with no unicast address, as an IPv6-only or tunnel adapter may be.
+    /// </summary>
+    public sealed class InterfaceWithoutIPv4 : NetworkInterface
+    {
+        public override IPInterfaceProperties GetIPProperties() => new Properties();
+
+        private sealed class Properties : IPInterfaceProperties
+        {
+            public override UnicastIPAddressInformationCollection UnicastAddresses => new NoAddresses();
+            public override IPAddressInformationCollection AnycastAddresses => throw new NotSupportedException();
+            public override IPAddressCollection DhcpServerAddresses => throw new NotSupportedException();
+            public override IPAddressCollection DnsAddresses => throw new NotSupportedException();
+            public override string DnsSuffix => throw new NotSupportedException();
+            public override GatewayIPAddressInformationCollection GatewayAddresses => throw new NotSupportedException();
+            public override bool IsDnsEnabled => throw new NotSupportedException();
+            public override bool IsDynamicDnsEnabled => throw new NotSupportedException();
+            public override MulticastIPAddressInformationCollection MulticastAddresses => throw new NotSupportedException();
+            public override IPAddressCollection WinsServersAddresses => throw new NotSupportedException();
+            public override IPv4InterfaceProperties GetIPv4Properties() => throw new NotSupportedException();
+            public override IPv6InterfaceProperties GetIPv6Properties() => throw new NotSupportedException();
+        }
+
+        private sealed class NoAddresses : UnicastIPAddressInformationCollection
+        {
         }
     }
 

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Net.Sockets;
 using System.Security;
 using ObriRo.Accessors;
 using ObriRo.Exceptions;
@@ -103,6 +104,7 @@ namespace ObriRo.Tests
             { false, new FileHasNoVersionException(), "ZENRITO service executable file has no version." },
             { false, new UnsupportedDeploymentException("microk8s missing"), "deployment platform is not supported." },
             { false, new RemoteCommandException("exit 1"), "version validation failed." },
+            { false, new SocketException((int)SocketError.HostUnreachable), "version validation failed." },
         };
 
         [Theory]

@@ -736,7 +736,7 @@ namespace ObriRo.Accessors
                 {
                     if (reader.Read())
                     {
-                        return reader.GetFieldValue<int>(0) == 1;
+                        return !reader.IsDBNull(0) && reader.GetFieldValue<int>(0) == 1;
                     }
                 }
             }

@@ -618,7 +618,9 @@ namespace ObriRo.Accessors
             // seen from there. "-b" makes a SQL error give a non-zero exit status, which is turned
             // into a RemoteCommandException below. "-h -1" drops column headers, so a scalar query
             // returns only its value.
-            var command = $"{GetSqlcmdCommand()} -b -S localhost -U {ZenritoInternalDatabaseUserName} -P {GetZenritoInternalDatabasePassword()} -Q '{quotedSqlQuery}' -h -1";
+            // The password is quoted the same way, so spaces and shell characters reach sqlcmd as they are
+            var quotedPassword = (GetZenritoInternalDatabasePassword() ?? throw new InvalidOperationException("Failed to get the ZENRITO internal database password")).Replace("'", "'\\''");
+            var command = $"{GetSqlcmdCommand()} -b -S localhost -U {ZenritoInternalDatabaseUserName} -P '{quotedPassword}' -Q '{quotedSqlQuery}' -h -1";
 
             string sshCommand;
             switch (GetZenritoDeploymentPlatform())
@@ -637,7 +639,7 @@ namespace ObriRo.Accessors
 
             // The password is part of the command line, so it is masked before logging. The same
             // masking is applied to SSH exception messages below.
-            s_logger.Info("Sending sqlcmd command over SSH, command: " + executionCommand.Replace(GetZenritoInternalDatabasePassword(), "***"));
+            s_logger.Info("Sending sqlcmd command over SSH, command: " + executionCommand.Replace(quotedPassword, "***"));
 
             int status;
             string output;
@@ -650,7 +652,7 @@ namespace ObriRo.Accessors
             }
             catch (SshException e)
             {
-                throw new RemoteCommandException($"{e.GetType()}: {e.Message.Replace(GetZenritoInternalDatabasePassword(), "***")}");
+                throw new RemoteCommandException($"{e.GetType()}: {e.Message.Replace(quotedPassword, "***")}");
             }
 
             if (status != 0)
@@ -779,7 +781,6 @@ namespace ObriRo.Accessors
             {
                 case ZenritoDeploymentPlatform.Docker:
                     restartCommand = $"sudo docker restart {c_configurationServiceContainerName}";
-                    m_sshConnection.RunCommand(restartCommand, out _);
                     break;
                 case ZenritoDeploymentPlatform.Kubernetes:
                     var configurationPodName = GetConfigurationServicePodName();
@@ -1323,8 +1324,10 @@ namespace ObriRo.Accessors
             }
 
             // Parsing assumes wc prints a bare number. int.Parse throws on other output. This
-            // relies on the first line of "ls -l" being the total line.
-            var numberOfEntries = int.Parse(output) - 1; // Subtract first line showing total size in bytes
+            // relies on the first line of "ls -l" being the total line; before u4 an empty folder
+            // shows one line more.
+            var emptyFolderLineCount = VersionComparer.CompareVersionIgnoreRevision(GetZvmServiceVersion(), ZvmVersion.Z10U4) < 0 ? 2 : 1;
+            var numberOfEntries = int.Parse(output) - emptyFolderLineCount; // Subtract the lines of an empty folder
             s_logger.Info($"{folderPath} contains {numberOfEntries} entries");
             return numberOfEntries == 0; // Empty directory contains zero entries
         }

@@ -84,7 +84,7 @@ public class ZvmPeerSitesConnector
 
       try
       {
-         HttpClient httpClient = new HttpClient(handler);
+         using HttpClient httpClient = new HttpClient(handler);
          httpClient.Timeout = TimeSpan.FromSeconds(c_requestTimeoutInSeconds);
          using HttpResponseMessage response = httpClient.GetAsync($"https://{peerSite.SiteHostName}:{peerSite.ConnectionPort}/").GetAwaiter().GetResult();
       }

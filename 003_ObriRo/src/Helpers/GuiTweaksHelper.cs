@@ -24,11 +24,10 @@ namespace ObriRo.Helpers
             var filteredTweaks = new JObject();
             foreach (var property in tweaksGui)
             {
-                // Keys absent from the definitions are dropped, not treated as non-default. The
-                // comparison uses JToken.Equals, which is reference equality rather than deep
-                // value comparison.
+                // Keys absent from the definitions are dropped, not treated as non-default. Values
+                // are compared deeply, so an object or array equal to its definition is default.
                 if (tweaksDefDictionary.TryGetValue(property.Key, out JToken defValue) &&
-                property.Value != null && !property.Value.Equals(defValue))
+                property.Value != null && !JToken.DeepEquals(property.Value, defValue))
                 {
                     filteredTweaks.Add(property.Key, property.Value);
                 }

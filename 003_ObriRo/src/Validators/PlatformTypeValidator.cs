@@ -43,8 +43,8 @@ namespace ObriRo.Validators
                 }
                 else
                 {
-                    // A mismatch reports the same message as an unknown platform.
-                    return new ValidationResult(false, c_unknownPlatformErrorMessage);
+                    // A platform that differs from the detected one is not the one this utility runs for.
+                    return new ValidationResult(false, c_currentPlatformUnsupportedErrorMessage);
                 }
             }
             catch (UnsupportedHypervisorPlatformException)

@@ -36,13 +36,13 @@ public class PublicCloudZcaPrimaryNicDetachedValidator : IValidator
     {
         var dbAccessor = m_zvmLocalAccessor.GetDatabaseAccessor();
         var configuredIpAddress = dbAccessor.GetConfiguredIPAddress();
-        // Takes each interface's first IPv4 address only. An interface without one makes First
-        // throw, and nothing here catches that.
+        // Takes each interface's first IPv4 address only. An interface without one cannot hold the
+        // configured address.
         if (m_activeNetworkInterfaces
             .Select(ni => ni.GetIPProperties().UnicastAddresses
                 .Where(ip => ip.Address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork)
-                .First().Address.ToString())
-            .Any(actualAddress => actualAddress.Equals(configuredIpAddress, StringComparison.InvariantCultureIgnoreCase)))
+                .FirstOrDefault()?.Address.ToString())
+            .Any(actualAddress => string.Equals(actualAddress, configuredIpAddress, StringComparison.InvariantCultureIgnoreCase)))
         {
             return new ValidationResult(false, c_needToReassingIpAddressErrorMessage);
         }

@@ -104,6 +104,10 @@ namespace ObriRo.Validators
             {
                 return HandleException(ExceptionMessage, ex);
             }
+            catch (SocketException ex)
+            {
+                return HandleException(ExceptionMessage, ex);
+            }
             catch (RemoteCommandException ex)
             {
                 return HandleException(ExceptionMessage, ex);

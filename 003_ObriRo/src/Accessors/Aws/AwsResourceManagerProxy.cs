@@ -246,7 +246,7 @@ namespace ObriRo.Accessors.Aws
         public string GetInstanceIamRole(string instanceIp)
         {
             // Always queries the region this process runs in, not a caller-supplied client.
-            var ec2Client = CreateAmazonEc2Client(EC2InstanceMetadata.Region);
+            using var ec2Client = CreateAmazonEc2Client(EC2InstanceMetadata.Region);
             var request = new DescribeInstancesRequest
             {
                 Filters = new List<Filter>
@@ -282,8 +282,8 @@ namespace ObriRo.Accessors.Aws
         public async Task<bool> DeleteAwsResources(Guid? siteIdentifier, string bucketName)
         {
             bool result = true;
-            AmazonEC2Client ec2Client = CreateAmazonEc2Client(EC2InstanceMetadata.Region);
-            AmazonS3Client s3Client = CreateAmazonS3Client(EC2InstanceMetadata.Region);
+            using AmazonEC2Client ec2Client = CreateAmazonEc2Client(EC2InstanceMetadata.Region);
+            using AmazonS3Client s3Client = CreateAmazonS3Client(EC2InstanceMetadata.Region);
             var awsComputeProxy = new AwsComputeProxy(ec2Client);
             var awsStorageProxy = new AwsStorageProxy(s3Client);
 

@@ -237,8 +237,9 @@ namespace ObriRo.Managers.Network
             {
                 // Kubernetes is stopped before the permanent configuration restarts networking.
                 // CleanPreviousNetworkSettingsArtifacts restarts it under the same version
-                // condition.
+                // condition, and a revert starts it again.
                 m_remoteAccessor.StopKubernetes();
+                m_revertStack.Push(() => m_remoteAccessor.StartKubernetes());
             }
 
             // Create the permament configuration with all needed network settings
@@ -406,7 +407,7 @@ namespace ObriRo.Managers.Network
         private bool IsConnectible(string ipaddress, SshCredentialsBase sshCredentialsBase)
         {
             s_logger.Info("Testing if new ip address can be reached on zenrito");
-            // On success, the connection is left open and is not disposed.
+            // The test connection is disposed whether it succeeds or not.
             SshConnection? connection = null;
             try
             {
@@ -418,6 +419,7 @@ namespace ObriRo.Managers.Network
                 connection?.Dispose();
                 return false;
             }
+            connection.Dispose();
             return true;
         }
 
@@ -429,10 +431,13 @@ namespace ObriRo.Managers.Network
         private void EstablishNewConnection(string address, SshCredentialsBase sshCredentials)
         {
             m_connection.Disconnect();
+            SshConnection? failedConnection = null;
             RetryUtils.WithoutReturnValue(() =>
             {
-                // Each attempt creates a fresh connection, because a failed one is not reused.
-                m_connection = new SshConnection(address, sshCredentials);
+                // Each attempt creates a fresh connection, because a failed one is not reused; the
+                // one that failed before it is disposed.
+                failedConnection?.Dispose();
+                m_connection = failedConnection = new SshConnection(address, sshCredentials);
                 m_connection.Connect();
                 // Re-init remote accesor since the connection class is re-created every retry
                 m_remoteAccessor = new ZenritoRemoteAccessor(m_connection);

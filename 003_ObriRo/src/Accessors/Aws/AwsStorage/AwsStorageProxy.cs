@@ -44,8 +44,6 @@ namespace ObriRo.Accessors.Aws.AwsStorage
                     {
                         s_logger.Info("Sending deletion request with 1000 objects");
                         m_storageS3.DeleteStorageObjects(multiObjectDeleteRequest);
-                        // If the send throws, the batch is not cleared. The next iteration then
-                        // retries the same 1000 keys before adding more.
                         multiObjectDeleteRequest.Objects.Clear();
                     }
                     multiObjectDeleteRequest.AddKey(objectToDeleteKey.Key);
@@ -54,6 +52,9 @@ namespace ObriRo.Accessors.Aws.AwsStorage
                 {
                     s_logger.Error(e, "Failed to delete storage objects");
                     exceptions.Add(e);
+                    // The failed batch is dropped, and the current key starts the next one.
+                    multiObjectDeleteRequest.Objects.Clear();
+                    multiObjectDeleteRequest.AddKey(objectToDeleteKey.Key);
                 }
             }
 

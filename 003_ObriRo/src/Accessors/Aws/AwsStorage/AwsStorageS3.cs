@@ -70,8 +70,8 @@ namespace ObriRo.Accessors.Aws.AwsStorage
                     objects.AddRange(cur);
 
                     truncated = res.IsTruncated ?? false;
-                    // NextMarker is only returned when a delimiter is set, so with a null
-                    // delimiter the marker stays null.
+                    // S3 returns NextMarker only when a delimiter is set; without one the SDK
+                    // fills it with the last key listed.
                     marker = res.NextMarker;
                 }
 
