@@ -76,9 +76,9 @@ namespace ObriRo.UI.ViewModels
             Busy = true;
             await Task.Factory.StartNew(() =>
             {
+                SshConnection connection = null;
                 try
                 {
-                    SshConnection connection;
                     if (IsPemKey)
                     {
                         s_logger.Info("Connection to SSH with Pem file");
@@ -91,7 +91,8 @@ namespace ObriRo.UI.ViewModels
                     }
                     connection.Connect();
                     // Stored only after Connect returns, so a failed attempt never enables
-                    // validation through this assignment.
+                    // validation through this assignment. A connection made before is closed.
+                    m_sshConnection?.Dispose();
                     m_sshConnection = connection;
                     OperationResult = new OperationResult(true, $"Established connection to the {UserFacingTextHelper.GetTargetProductName(MigrationSettings.HypervisorPlatformType)}");
                     s_logger.Info($"Successfully connected to host {Credentials.Host}");
@@ -105,6 +106,7 @@ namespace ObriRo.UI.ViewModels
                     // raised again for bindings to see the title.
                     OnPropertyChanged(nameof(OperationResult));
                     s_logger.Error(ex, "Failed to connect SSH");
+                    connection?.Dispose();
                 }
             });
             // Reached whatever the outcome, because every exception is caught inside the task.

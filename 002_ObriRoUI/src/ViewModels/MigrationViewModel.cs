@@ -124,9 +124,9 @@ internal class MigrationViewModel : ExecutingViewModel
             MigrationStage.RevertingChanges=>(95, "Reverting changes"),
             _ => throw new ArgumentOutOfRangeException(nameof(m_MigrationStage))
         };
-        // Status text changes only when the percentage changes. The last three stages all map to
-        // 95%, so moving between them leaves the earlier message on screen.
-        if (PercentCompleted != percentCompleted)
+        // Status text changes when the percentage or the message changes. The last three stages
+        // all map to 95%, each with its own message.
+        if (PercentCompleted != percentCompleted || MigrationStatus != message)
         {
             PercentCompleted = percentCompleted;
             MigrationStatus = message;
