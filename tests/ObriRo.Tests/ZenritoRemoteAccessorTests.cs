@@ -44,6 +44,7 @@ esac
             finally
             {
                 Environment.SetEnvironmentVariable("PATH", path);
+                Environment.SetEnvironmentVariable("ZVM_COMMON_DLL", null);
                 Directory.Delete(home, true);
             }
         }

@@ -29,7 +29,15 @@ namespace ObriRo.Worker.Tests
             listener.Start();
             Port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
-            ApplianceSetup.Write(AppContext.BaseDirectory, $"127.0.0.1,{Port}", "zvm", User, Password, Encoding.UTF8.GetBytes(Key));
+            Write();
+        }
+
+        /// <summary>
+        /// Writes the files anew, with a certificate valid until notAfter where given.
+        /// </summary>
+        public void Write(DateTimeOffset? notAfter = null)
+        {
+            ApplianceSetup.Write(AppContext.BaseDirectory, $"127.0.0.1,{Port}", "zvm", User, Password, Encoding.UTF8.GetBytes(Key), notAfter);
         }
 
         public void Dispose()
@@ -94,18 +102,17 @@ GO
         [Fact]
         public void GetDbEncryptKeyHashReadsTheKeyWhenTheCertificateExpiresWithinAWeek()
         {
-            byte[] key = Encoding.UTF8.GetBytes(ApplianceFilesFixture.Key);
-            ApplianceSetup.Write(AppContext.BaseDirectory, $"127.0.0.1,{m_files.Port}", "zvm", ApplianceFilesFixture.User, ApplianceFilesFixture.Password, key, DateTimeOffset.Now.AddDays(3));
+            m_files.Write(DateTimeOffset.Now.AddDays(3));
             try
             {
                 var (exitCode, output, _) = WorkerProcess.Run("get_db_encrypt_key_hash");
 
                 Assert.Equal(0, exitCode);
-                Assert.Equal(Convert.ToHexString(SHA256.HashData(key)), output);
+                Assert.Equal(Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(ApplianceFilesFixture.Key))), output);
             }
             finally
             {
-                ApplianceSetup.Write(AppContext.BaseDirectory, $"127.0.0.1,{m_files.Port}", "zvm", ApplianceFilesFixture.User, ApplianceFilesFixture.Password, key);
+                m_files.Write();
             }
         }
 
