@@ -75,7 +75,7 @@ namespace ObriRo.UI.ViewModels
                     {
                         // Network details are captured only after validation passes, so later
                         // steps never see values from a failed check.
-                        SetZVMNetwrokDetails(validationManager);
+                        SetZvmNetworkDetails(validationManager);
                     }
                 }
                 catch (Exception ex)
@@ -88,7 +88,7 @@ namespace ObriRo.UI.ViewModels
             });
         }
 
-        private void SetZVMNetwrokDetails(HostInitialValidationManager hostValidationManager)
+        private void SetZvmNetworkDetails(HostInitialValidationManager hostValidationManager)
         {
             // The gateway may be null, so it is passed as null rather than converted. Null DNS
             // entries are dropped before conversion.

@@ -68,7 +68,7 @@ namespace ObriRo.UI.ViewModels
                 && !Busy;
         }
 
-        private async void ConnectSshExecute(object paramter)
+        private async void ConnectSshExecute(object parameter)
         {
             s_logger.Info($"Trying to connect to SSH with credentials: {Credentials}");
             // Clears any earlier failure before the new attempt.

@@ -282,7 +282,7 @@ internal class MigrationViewModel : ExecutingViewModel
         {
             PlatformType.Azure => "To remove Windows ZCA, delete the VM and do not execute an uninstall operation, as it will delete the " +
                                   "VRAs and cause irreversible damage.",
-            PlatformType.AWS => GetAwsDesclaimerMessage(zenritoApplianceHost),
+            PlatformType.AWS => GetAwsDisclaimerMessage(zenritoApplianceHost),
             _ => string.Empty
         };
         return uninstallDisclaimer;
@@ -292,7 +292,7 @@ internal class MigrationViewModel : ExecutingViewModel
     /// any lookup fails, it returns the base message without IDs instead of failing the result
     /// screen.
     /// </summary>
-    private static string GetAwsDesclaimerMessage(string zenritoIp)
+    private static string GetAwsDisclaimerMessage(string zenritoIp)
     {
         var amiMessage = "To remove Windows ZCA, delete the VM and do not execute an uninstall operation, as it will delete the " +
               "VRAs and cause irreversible damage. Note that AMIs for the Windows and Linux ZCA were created to serve as " +

@@ -63,7 +63,7 @@ internal class StartupViewModel : ExecutingViewModel
         MigrationSettings.HypervisorPlatformType = detectedPlatformType;
         AnalyticsSender.Send("ToolOpened");
         ReadmeLink = GetReadmeLink(detectedPlatformType);
-        ViewTitle = GeViewTitle(detectedPlatformType);
+        ViewTitle = GetViewTitle(detectedPlatformType);
         Busy = false;
     }
 
@@ -107,7 +107,7 @@ internal class StartupViewModel : ExecutingViewModel
         };
     }
 
-    private string GeViewTitle(PlatformType platformType)
+    private string GetViewTitle(PlatformType platformType)
     {
         return platformType switch
         {
