@@ -18,7 +18,6 @@ namespace ObriRo.UI.ViewModels
         public MigrationContext Context { get; set; }
         public ICommand StartRevertCommand { get; set; }
 
-        private NavigationStore mNavigationStore;
         private ZenritoMigrationManager mMigrationManager;
 
         public bool ReassignIpOperationExecutionNeeded { get; }
@@ -32,7 +31,6 @@ namespace ObriRo.UI.ViewModels
             Message = message;
             Context = context;
             StartRevertCommand = new RelayCommand(StartRevert);
-            mNavigationStore = navigationStore;
             mMigrationManager = migrationManager;
             // IP reassignment applies only to vCenter, and only when network migration was not
             // skipped.
@@ -44,7 +42,7 @@ namespace ObriRo.UI.ViewModels
         private void StartRevert(object parameter)
         {
             // Revert gets the migration manager but not the context.
-            mNavigationStore.Navigate(new RevertViewModel(mNavigationStore, mMigrationManager));
+            m_navigationStore.Navigate(new RevertViewModel(m_navigationStore, mMigrationManager));
         }
     }
 }

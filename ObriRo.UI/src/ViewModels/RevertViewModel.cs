@@ -15,13 +15,11 @@ internal class RevertViewModel : ExecutingViewModel
 {
     private static readonly Logger s_logger = LogManager.GetCurrentClassLogger();
     private ZenritoMigrationManager mMigrationManager;
-    private NavigationStore mNavigationStore;
     
     internal RevertViewModel(NavigationStore navigationStore, ZenritoMigrationManager migrationManager):
         base(navigationStore)
     {
         mMigrationManager = migrationManager;
-        mNavigationStore = navigationStore;
     }
     public override void OnEnter()
     {
@@ -64,7 +62,7 @@ internal class RevertViewModel : ExecutingViewModel
                     "Close")),
             _ => throw new ArgumentOutOfRangeException(nameof(revertResult))
         };
-        mNavigationStore.Navigate(resultViewModel);
+        m_navigationStore.Navigate(resultViewModel);
     }
 
     private async Task<RevertResult> RunRevertOperation()
