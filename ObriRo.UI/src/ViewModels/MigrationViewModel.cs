@@ -258,7 +258,7 @@ internal class MigrationViewModel : ExecutingViewModel
             AnalyticsSender.SendMigrationFailedEvent(message);
         }
         var uninstallDisclaimer = GetDisclaimerMessage(zenritoApplianceHost);
-        var resultViewModel = new ResultViewModel(
+        return new ResultViewModel(
             m_navigationStore, 
             success,
             title,
@@ -270,7 +270,6 @@ internal class MigrationViewModel : ExecutingViewModel
                 }),
                 "Close"),
             uninstallDisclaimer);
-        return resultViewModel;
     }
 
     /// <summary>
@@ -278,14 +277,13 @@ internal class MigrationViewModel : ExecutingViewModel
     /// </summary>
     private static string GetDisclaimerMessage(string zenritoApplianceHost)
     {
-        string uninstallDisclaimer =  MigrationSettings.HypervisorPlatformType switch
+        return MigrationSettings.HypervisorPlatformType switch
         {
             PlatformType.Azure => "To remove Windows ZCA, delete the VM and do not execute an uninstall operation, as it will delete the " +
                                   "VRAs and cause irreversible damage.",
             PlatformType.AWS => GetAwsDisclaimerMessage(zenritoApplianceHost),
             _ => string.Empty
         };
-        return uninstallDisclaimer;
     }
     /// <summary>
     /// Looks up the AMI IDs through the EC2 instance metadata of the machine running the tool. If
