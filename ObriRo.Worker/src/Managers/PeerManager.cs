@@ -23,12 +23,12 @@ namespace ObriRo.Worker.Managers
 
             var dbAccessor = new DbAccessor(LinuxDatabaseHelper.GetConnectionString());
 
-            string vpgIdentifier = args[1];
+            string siteIdentifier = args[1];
             string newHostname = args[2];
 
-            if (!Guid.TryParse(vpgIdentifier, out Guid vpgIdentifierAsGuid))
+            if (!Guid.TryParse(siteIdentifier, out Guid siteIdentifierAsGuid))
             {
-                string message = $"Invalid argument, {vpgIdentifier} is not a valid GUID";
+                string message = $"Invalid argument, {siteIdentifier} is not a valid GUID";
                 s_logger.Error(message);
                 Console.Error.WriteLine(message);
                 return ExitCode.InvalidArguments;
@@ -38,7 +38,7 @@ namespace ObriRo.Worker.Managers
 
             try
             {
-                isModified = dbAccessor.UpdatePeerHostname(vpgIdentifierAsGuid, newHostname);
+                isModified = dbAccessor.UpdatePeerHostname(siteIdentifierAsGuid, newHostname);
             }
             catch (Exception ex)
             {

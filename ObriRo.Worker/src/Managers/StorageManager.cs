@@ -22,10 +22,10 @@ namespace ObriRo.Worker.Managers
             {
                 var dbAccessor = new DbAccessor(LinuxDatabaseHelper.GetConnectionString());
 
-                var (version, installationType) = dbAccessor.GetZvmVersionInformation();
-                string fullVersion = $"{version} {installationType}";
+                var (version, branchName) = dbAccessor.GetZvmVersionInformation();
+                string fullVersion = $"{version} {branchName}";
 
-                s_logger.Info($"Current ZVM version information: {version} {installationType}");
+                s_logger.Info($"Current ZVM version information: {version} {branchName}");
 
                 Console.Write(fullVersion);
 

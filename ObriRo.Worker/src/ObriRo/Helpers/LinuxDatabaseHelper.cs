@@ -92,24 +92,24 @@ namespace ObriRo.Helpers
 
         private static string ReadStoragePropertiesXml()
         {
-            string certificateFilePath = LinuxPath.Combine(
+            string storagePropertiesFilePath = LinuxPath.Combine(
                 c_defaultZenritoDataDirectoryPath,
                 c_defaultStorageDirectoryName,
                 c_defaultStoragePropertiesFileName);
 
-            string certificateFilePath2 = LinuxPath.Combine(
+            string fallbackStoragePropertiesFilePath = LinuxPath.Combine(
                 AppContext.BaseDirectory,
                 c_defaultStorageDirectoryName,
                 c_defaultStoragePropertiesFileName);
 
             // Same fallback rule as the certificate: the installed path is preferred, and the copy
             // next to the executable is used only when the installed file is missing.
-            if (!File.Exists(certificateFilePath) && File.Exists(certificateFilePath2))
+            if (!File.Exists(storagePropertiesFilePath) && File.Exists(fallbackStoragePropertiesFilePath))
             {
-                certificateFilePath = certificateFilePath2;
+                storagePropertiesFilePath = fallbackStoragePropertiesFilePath;
             }
 
-            return File.ReadAllText(certificateFilePath);
+            return File.ReadAllText(storagePropertiesFilePath);
         }
 
         private static string ReadDatabasePassword(string storagePropertiesXml)
