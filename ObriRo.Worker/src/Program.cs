@@ -112,9 +112,9 @@ namespace ObriRo.Worker
                 throw new Exception($"Missing NLog.config embedded resource");
             }
             string xml;
-            using (var stream2 = new StreamReader(stream))
+            using (var reader = new StreamReader(stream))
             {
-                xml = stream2.ReadToEnd();
+                xml = reader.ReadToEnd();
             }
 
             LogManager.Configuration = XmlLoggingConfiguration.CreateFromXmlString(xml);

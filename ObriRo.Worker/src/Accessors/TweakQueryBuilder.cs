@@ -44,8 +44,8 @@ END";
             }
 
             int build = zvmVersion.Build;
-            string c_appendBuild = build == 0 ? String.Empty : $"U{build}";
-            return $"{zvmVersion.Major}.{zvmVersion.Minor} {c_appendBuild}";
+            string buildSuffix = build == 0 ? String.Empty : $"U{build}";
+            return $"{zvmVersion.Major}.{zvmVersion.Minor} {buildSuffix}";
         }
     }
 }

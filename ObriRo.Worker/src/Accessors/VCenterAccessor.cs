@@ -27,14 +27,14 @@ namespace ObriRo.Worker.Accessors
             using HttpClient client = GetHttpClient();
             client.Timeout = TimeSpan.FromSeconds(m_timeoutInSeconds);
             var service = new VimService(host, client);
-            var SIc = new ManagedObjectReference();
-            SIc.type = "ServiceInstance";
-            SIc.Value = "ServiceInstance";
+            var serviceInstance = new ManagedObjectReference();
+            serviceInstance.type = "ServiceInstance";
+            serviceInstance.Value = "ServiceInstance";
 
             ServiceContent serviceContent;
             try
             {
-                serviceContent = service.RetrieveServiceContent(SIc);
+                serviceContent = service.RetrieveServiceContent(serviceInstance);
             }
             catch(Exception e)
             {

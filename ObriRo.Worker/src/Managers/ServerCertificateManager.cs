@@ -80,7 +80,7 @@ namespace ObriRo.Worker.Managers
             using HttpClient httpClient = new HttpClient(new HttpClientHandler
             {
                 SslProtocols = sslProtocols,
-                ServerCertificateCustomValidationCallback = ((httpRequestMessage, cert, cetChain, policyErrors) =>
+                ServerCertificateCustomValidationCallback = ((httpRequestMessage, cert, certChain, policyErrors) =>
                 {
                     if (cert == null)
                     {

@@ -62,16 +62,16 @@ namespace ObriRo.Worker.Managers
                     c_secretsDirectoryName,
                     c_dbDatFileName);
 
-                string dbDatFilePath2 = LinuxPath.Combine(
+                string fallbackDbDatFilePath = LinuxPath.Combine(
                     AppContext.BaseDirectory,
                     c_secretsDirectoryName,
                     c_dbDatFileName);
 
                 // Same fallback rule as the certificate and storage_properties.xml: the copy next to the
                 // executable is used only when the installed file is missing.
-                if (!File.Exists(dbDatFilePath) && File.Exists(dbDatFilePath2))
+                if (!File.Exists(dbDatFilePath) && File.Exists(fallbackDbDatFilePath))
                 {
-                    dbDatFilePath = dbDatFilePath2;
+                    dbDatFilePath = fallbackDbDatFilePath;
                 }
 
                 s_logger.Info("db.dat path: " + dbDatFilePath);

@@ -48,9 +48,9 @@ namespace ObriRo.Worker.ZvmRestApi
         public static List<VraApi> GetAllVRAs(string token)
         {
             // A non-200 response throws inside SendRequest, so the JSON is only parsed on success.
-            string retVal = SendRequest(HttpMethod.Get, GetVrasUrl, null, null, token);
+            string responseJson = SendRequest(HttpMethod.Get, GetVrasUrl, null, null, token);
 
-            return JsonConvert.DeserializeObject<List<VraApi>>(retVal);
+            return JsonConvert.DeserializeObject<List<VraApi>>(responseJson);
         }
 
         public static string UpgradeVra(string token, List<string> vraIdentifiers)

@@ -34,7 +34,7 @@ namespace ObriRo.Helpers
                 c_defaultCertificateFilename);
 
             var baseDirectory = AppContext.BaseDirectory;
-            string certificateFilePath2 = LinuxPath.Combine(
+            string fallbackCertificateFilePath = LinuxPath.Combine(
                 baseDirectory,
                 c_defaultCertificatesDirectoryName,
                 c_defaultCertificateFilename);
@@ -46,9 +46,9 @@ namespace ObriRo.Helpers
             // The installed data directory wins. The copy next to the executable is used only when
             // the installed certificate is absent, and then the key ring directory switches with
             // it so the pair stays consistent.
-            if (!File.Exists(certificateFilePath) && File.Exists(certificateFilePath2))
+            if (!File.Exists(certificateFilePath) && File.Exists(fallbackCertificateFilePath))
             {
-                certificateFilePath = certificateFilePath2;
+                certificateFilePath = fallbackCertificateFilePath;
                 secretsDirectoryPath = LinuxPath.Combine(baseDirectory, c_defaultSecretsDirectoryName);
             }
 
