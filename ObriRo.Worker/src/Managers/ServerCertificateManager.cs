@@ -44,7 +44,7 @@ namespace ObriRo.Worker.Managers
                     return ExitCode.InvalidArguments;
                 }
 
-                sslProtocols = (SslProtocols)Convert.ToInt32(tlsProtocolsEnumerationValue);
+                sslProtocols = (SslProtocols)tlsProtocolsEnumerationValue;
             }
 
             try

@@ -87,9 +87,7 @@ namespace ObriRo.Worker.Managers
                     hash = sha256Hash.ComputeHash(decryptedKeyBytes);
                 }
 
-                string hashString = Convert.ToHexString(hash);
-
-                Console.Write(hashString);
+                Console.Write(Convert.ToHexString(hash));
 
                 return ExitCode.Success;
             }
