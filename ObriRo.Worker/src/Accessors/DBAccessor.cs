@@ -9,7 +9,7 @@ namespace ObriRo.Worker.Accessors
     public class DbAccessor
     {
         private readonly string m_connectionString;
-        private readonly Logger s_logger = LogManager.GetCurrentClassLogger();
+        private static readonly Logger s_logger = LogManager.GetCurrentClassLogger();
 
         private const string c_publishCloudManagerLegacyServiceTweakName = "t_PublishCloudManagerLegacyService";
         private const string c_skipRecoveryScriptTweakName = "t_skipRecoveryScript";
