@@ -95,7 +95,7 @@ GO
         {
             var (exitCode, output, _) = WorkerProcess.Run("get_db_encrypt_key_hash");
 
-            Assert.Equal(0, exitCode);
+            Assert.Equal(ExitCode.Success, exitCode);
             Assert.Equal(Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(ApplianceFilesFixture.Key))), output);
         }
 
@@ -107,7 +107,7 @@ GO
             {
                 var (exitCode, output, _) = WorkerProcess.Run("get_db_encrypt_key_hash");
 
-                Assert.Equal(0, exitCode);
+                Assert.Equal(ExitCode.Success, exitCode);
                 Assert.Equal(Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(ApplianceFilesFixture.Key))), output);
             }
             finally
@@ -125,7 +125,7 @@ GO
             {
                 var (exitCode, _, error) = WorkerProcess.Run("get_db_encrypt_key_hash");
 
-                Assert.Equal(1, exitCode);
+                Assert.Equal(ExitCode.Failure, exitCode);
                 Assert.Contains("db.dat", error);
             }
             finally
@@ -139,15 +139,15 @@ GO
         {
             string script = WriteScript(c_script);
 
-            Assert.Equal(0, WorkerProcess.Run("execute_sql_script_file", script).ExitCode);
+            Assert.Equal(ExitCode.Success, WorkerProcess.Run("execute_sql_script_file", script).ExitCode);
             Assert.Equal(1, Query("SELECT COUNT(*) FROM PeerSiteStorageObject"));
             Assert.Equal(80, Query("SELECT HttpPort FROM ZvmCommunicationSettingsStorageObject"));
         }
 
         [Theory]
-        [InlineData("UPDATE NoSuchTable SET Value = 1", 1, "no such table: NoSuchTable")]
-        [InlineData(null, 2, "Wrong number of arguments")]
-        public void ExecuteSqlScriptFileRefusesABadStatementOrAWrongArgumentCount(string script, int expectedExitCode, string expectedError)
+        [InlineData("UPDATE NoSuchTable SET Value = 1", ExitCode.Failure, "no such table: NoSuchTable")]
+        [InlineData(null, ExitCode.InvalidArguments, "Wrong number of arguments")]
+        public void ExecuteSqlScriptFileRefusesABadStatementOrAWrongArgumentCount(string script, ExitCode expectedExitCode, string expectedError)
         {
             var (exitCode, _, error) = script == null
                 ? WorkerProcess.Run("execute_sql_script_file")
@@ -164,14 +164,14 @@ GO
 
             var (exitCode, output, _) = WorkerProcess.Run("get_zvm_version_info");
 
-            Assert.Equal(0, exitCode);
+            Assert.Equal(ExitCode.Success, exitCode);
             Assert.Equal("10.0.7.123 release_10_u7", output);
         }
 
         [Theory]
-        [InlineData("storage", 5)]
-        [InlineData("server", 4)]
-        public void GetZvmVersionInfoFailsOnUnreadableStoragePropertiesOrStoppedServer(string broken, int expectedExitCode)
+        [InlineData("storage", ExitCode.FailedToReadStorageProperties)]
+        [InlineData("server", ExitCode.FailedDbConnection)]
+        public void GetZvmVersionInfoFailsOnUnreadableStoragePropertiesOrStoppedServer(string broken, ExitCode expectedExitCode)
         {
             string storageProperties = Path.Combine(AppContext.BaseDirectory, "storage", "storage_properties.xml");
             string xml = File.ReadAllText(storageProperties);
@@ -198,14 +198,14 @@ GO
         {
             Seed();
 
-            Assert.Equal(0, WorkerProcess.Run("update_peer_hostname", c_peerGuid.ToLowerInvariant(), "new-peer.local").ExitCode);
+            Assert.Equal(ExitCode.Success, WorkerProcess.Run("update_peer_hostname", c_peerGuid.ToLowerInvariant(), "new-peer.local").ExitCode);
             Assert.Equal("new-peer.local", Query("SELECT ConnectionParametersHostname FROM PeerSiteStorageObject"));
         }
 
         [Theory]
-        [InlineData("00000000-0000-0000-0000-000000000001", 1)]
-        [InlineData("not-a-guid", 2)]
-        public void UpdatePeerHostnameRefusesAnUnknownOrMalformedGuid(string siteGuid, int expectedExitCode)
+        [InlineData("00000000-0000-0000-0000-000000000001", ExitCode.Failure)]
+        [InlineData("not-a-guid", ExitCode.InvalidArguments)]
+        public void UpdatePeerHostnameRefusesAnUnknownOrMalformedGuid(string siteGuid, ExitCode expectedExitCode)
         {
             Seed();
 
@@ -218,12 +218,12 @@ GO
         {
             Seed();
 
-            Assert.Equal(0, WorkerProcess.Run("update_tweaks").ExitCode);
+            Assert.Equal(ExitCode.Success, WorkerProcess.Run("update_tweaks").ExitCode);
             Assert.Equal("true", Query($"SELECT [Value] FROM [TweaksStorageObject] WHERE [Name] = '{c_tweakName}'"));
             Assert.Equal("10.0 U7", Query("SELECT LastUpdatedOnVersion FROM TweaksStorageObject"));
 
             Query("UPDATE TweaksStorageObject SET [Value] = 'false'");
-            Assert.Equal(0, WorkerProcess.Run("update_tweaks").ExitCode);
+            Assert.Equal(ExitCode.Success, WorkerProcess.Run("update_tweaks").ExitCode);
             Assert.Equal("true", Query($"SELECT [Value] FROM [TweaksStorageObject] WHERE [Name] = '{c_tweakName}'"));
             Assert.Equal(1, Query("SELECT COUNT(*) FROM TweaksStorageObject"));
         }
@@ -234,13 +234,13 @@ GO
             Seed();
 
             var (exitCode, output, _) = WorkerProcess.Run("reset_communication_settings");
-            Assert.Equal(0, exitCode);
+            Assert.Equal(ExitCode.Success, exitCode);
             Assert.Contains("table has been modified", output);
             Assert.Equal(9080, Query("SELECT HttpPort FROM ZvmCommunicationSettingsStorageObject"));
             Assert.Equal(9669, Query("SELECT HttpsPort FROM ZvmCommunicationSettingsStorageObject"));
 
             (exitCode, output, _) = WorkerProcess.Run("reset_communication_settings");
-            Assert.Equal(0, exitCode);
+            Assert.Equal(ExitCode.Success, exitCode);
             Assert.Contains("table has not been modified", output);
         }
 

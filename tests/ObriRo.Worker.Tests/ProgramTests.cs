@@ -14,10 +14,10 @@ namespace ObriRo.Worker.Tests
         [Fact]
         public void NoCommandSucceedsAndUnknownCommandIsRefused()
         {
-            Assert.Equal(0, WorkerProcess.Run().ExitCode);
+            Assert.Equal(ExitCode.Success, WorkerProcess.Run().ExitCode);
 
             var (exitCode, output, _) = WorkerProcess.Run("no_such_command", "x");
-            Assert.Equal(3, exitCode);
+            Assert.Equal(ExitCode.InvalidCommand, exitCode);
             Assert.Contains("Invalid command: no_such_command x", output);
         }
 
@@ -49,7 +49,7 @@ namespace ObriRo.Worker.Tests
             listener.Stop();
             await server;
 
-            Assert.Equal(0, exitCode);
+            Assert.Equal(ExitCode.Success, exitCode);
             Assert.Equal(Convert.ToHexString(certificate.GetPublicKey()), output);
         }
 
@@ -58,7 +58,7 @@ namespace ObriRo.Worker.Tests
         [InlineData("get_peer_public_key", "127.0.0.1", "port")]
         public void GetPeerPublicKeyRefusesAMissingOrNonNumericPort(params string[] args)
         {
-            Assert.Equal(2, WorkerProcess.Run(args).ExitCode);
+            Assert.Equal(ExitCode.InvalidArguments, WorkerProcess.Run(args).ExitCode);
         }
     }
 }

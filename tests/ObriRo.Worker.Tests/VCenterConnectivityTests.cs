@@ -12,10 +12,10 @@ namespace ObriRo.Worker.Tests
         private const string c_userName = "administrator@vsphere.local";
 
         [Theory]
-        [InlineData("localhost", true, 0, "")]
-        [InlineData("localhost", false, 1, "Failed to connect to VCenter, Cannot complete login due to an incorrect user name or password. (InvalidLoginFault)")]
-        [InlineData("localhost:1", true, 1, "Failed to connect to VCenter, Connection refused")]
-        public async Task TestVCenterConnectivityLogsInWithoutLoggingThePassword(string host, bool rightPassword, int expectedExitCode, string expectedError)
+        [InlineData("localhost", true, ExitCode.Success, "")]
+        [InlineData("localhost", false, ExitCode.Failure, "Failed to connect to VCenter, Cannot complete login due to an incorrect user name or password. (InvalidLoginFault)")]
+        [InlineData("localhost:1", true, ExitCode.Failure, "Failed to connect to VCenter, Connection refused")]
+        public async Task TestVCenterConnectivityLogsInWithoutLoggingThePassword(string host, bool rightPassword, ExitCode expectedExitCode, string expectedError)
         {
             string password = "Vc-" + Guid.NewGuid();
             await using StandInServer server = await StandInServer.StartAsync(new StandInConfiguration { VCenterUserName = c_userName, VCenterPassword = password });
@@ -35,7 +35,7 @@ namespace ObriRo.Worker.Tests
         {
             var (exitCode, output, _) = WorkerProcess.Run("test_vcenter_connectivity", "localhost", c_userName);
 
-            Assert.Equal(2, exitCode);
+            Assert.Equal(ExitCode.InvalidArguments, exitCode);
             Assert.Equal("Missing arguments" + Environment.NewLine, output);
         }
     }

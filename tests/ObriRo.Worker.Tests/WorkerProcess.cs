@@ -9,7 +9,7 @@ namespace ObriRo.Worker.Tests
     /// </summary>
     internal static class WorkerProcess
     {
-        public static (int ExitCode, string Output, string Error) Run(params string[] args)
+        public static (ExitCode ExitCode, string Output, string Error) Run(params string[] args)
         {
             return RunWithHome(null, args);
         }
@@ -17,7 +17,7 @@ namespace ObriRo.Worker.Tests
         /// <summary>
         /// Runs the Worker with another home directory, whose .NET certificate stores are then the Worker's.
         /// </summary>
-        public static (int ExitCode, string Output, string Error) RunWithHome(string home, params string[] args)
+        public static (ExitCode ExitCode, string Output, string Error) RunWithHome(string home, params string[] args)
         {
             var startInfo = new ProcessStartInfo("dotnet")
             {
@@ -38,7 +38,7 @@ namespace ObriRo.Worker.Tests
             var error = process.StandardError.ReadToEndAsync();
             string output = process.StandardOutput.ReadToEnd();
             process.WaitForExit();
-            return (process.ExitCode, output, error.Result);
+            return ((ExitCode)process.ExitCode, output, error.Result);
         }
     }
 }

@@ -24,7 +24,7 @@ namespace ObriRo.Worker.Tests
 
             var (exitCode, output, _) = WorkerProcess.Run("upgrade_vra");
 
-            Assert.Equal(0, exitCode);
+            Assert.Equal(ExitCode.Success, exitCode);
             Assert.Matches("^Task identifier: [0-9a-f-]{36}$", output);
             Assert.Equal(new[] { "vra-1", "vra-3" }, Assert.Single(server.UpgradeRequests));
         }
@@ -43,7 +43,7 @@ namespace ObriRo.Worker.Tests
             {
                 var (exitCode, _, error) = WorkerProcess.RunWithHome(home, "upgrade_vra");
 
-                Assert.Equal(1, exitCode);
+                Assert.Equal(ExitCode.Failure, exitCode);
                 Assert.StartsWith("Failed to retrieve keycloak token, The SSL connection could not be established", error);
                 Assert.Empty(server.UpgradeRequests);
             }
@@ -62,7 +62,7 @@ namespace ObriRo.Worker.Tests
             {
                 var (exitCode, _, error) = WorkerProcess.Run("upgrade_vra");
 
-                Assert.Equal(1, exitCode);
+                Assert.Equal(ExitCode.Failure, exitCode);
                 Assert.StartsWith($"Failed to retrieve keycloak token, keycloak file {StandInSetup.c_clientIdFile} is not ready yet", error);
                 Assert.Empty(server.UpgradeRequests);
             }
@@ -73,11 +73,11 @@ namespace ObriRo.Worker.Tests
         }
 
         [Theory]
-        [InlineData("run_azure_pre_upgrade_validations", null, "AWS: no S3 endpoint", 0, "")]
-        [InlineData("run_azure_pre_upgrade_validations", "Azure: no managed identity", null, 1, "Azure: no managed identity")]
-        [InlineData("run_aws_pre_upgrade_validations", "Azure: no managed identity", null, 0, "")]
-        [InlineData("run_aws_pre_upgrade_validations", null, "AWS: no S3 endpoint", 1, "AWS: no S3 endpoint")]
-        public async Task PreUpgradeValidationsPrintTheFailuresOfTheirPlatform(string command, string azureFailures, string awsFailures, int expectedExitCode, string expectedOutput)
+        [InlineData("run_azure_pre_upgrade_validations", null, "AWS: no S3 endpoint", ExitCode.Success, "")]
+        [InlineData("run_azure_pre_upgrade_validations", "Azure: no managed identity", null, ExitCode.Failure, "Azure: no managed identity")]
+        [InlineData("run_aws_pre_upgrade_validations", "Azure: no managed identity", null, ExitCode.Success, "")]
+        [InlineData("run_aws_pre_upgrade_validations", null, "AWS: no S3 endpoint", ExitCode.Failure, "AWS: no S3 endpoint")]
+        public async Task PreUpgradeValidationsPrintTheFailuresOfTheirPlatform(string command, string azureFailures, string awsFailures, ExitCode expectedExitCode, string expectedOutput)
         {
             await using StandInServer server = await StandInServer.StartAsync(new StandInConfiguration
             {
@@ -99,7 +99,7 @@ namespace ObriRo.Worker.Tests
         {
             var (exitCode, output, error) = WorkerProcess.Run(command);
 
-            Assert.Equal(1, exitCode);
+            Assert.Equal(ExitCode.Failure, exitCode);
             Assert.Empty(output);
             Assert.StartsWith("Failed to retrieve keycloak token, Connection refused", error);
         }
