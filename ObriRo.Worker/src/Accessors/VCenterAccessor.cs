@@ -23,10 +23,10 @@ namespace ObriRo.Worker.Accessors
 
         public bool TestVCenterConnectivity(out Exception exception)
         {
-            string host = "https://" + m_hostAddress + "/sdk";
+            string sdkUrl = "https://" + m_hostAddress + "/sdk";
             using HttpClient client = GetHttpClient();
             client.Timeout = TimeSpan.FromSeconds(m_timeoutInSeconds);
-            var service = new VimService(host, client);
+            var service = new VimService(sdkUrl, client);
             var serviceInstance = new ManagedObjectReference();
             serviceInstance.type = "ServiceInstance";
             serviceInstance.Value = "ServiceInstance";
