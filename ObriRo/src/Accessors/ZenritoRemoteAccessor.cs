@@ -36,7 +36,7 @@ namespace ObriRo.Accessors
         private const string c_storageDirectoryName = "storage";
 
         private const string c_dataProtectionConfigurationFileName = "data_protection_configuration.json";
-        private const string c_dataProtectionConfigurationXml = "{\"Source\":0}";
+        private const string c_dataProtectionConfigurationJson = "{\"Source\":0}";
         private const string c_zvmCertificateFileName = "zvm.pfx";
         private const string c_zsspCertificateFileName = "zvmPortalHttpsCert.pfx";
         private const string c_dbDatFileName = "db.dat";
@@ -167,8 +167,7 @@ namespace ObriRo.Accessors
 
             // Write a data protection configuration that states that the keys are on the disk
             var configurationFilePath = LinuxPath.Combine(c_zenritoDataDirectoryPath, c_storageDirectoryName, c_dataProtectionConfigurationFileName);
-            // The configuration is JSON even though the constant is named as XML.
-            byte[] configurationBytes = Encoding.UTF8.GetBytes(c_dataProtectionConfigurationXml);
+            byte[] configurationBytes = Encoding.UTF8.GetBytes(c_dataProtectionConfigurationJson);
             UploadFile(configurationBytes, configurationFilePath);      
     }
 
@@ -368,10 +367,10 @@ namespace ObriRo.Accessors
         public bool IsDatabaseExists()
         {
             // This query works for the external DB as well that has a default 'master' database.
-            var isZenritoDatabaseExists = "SET NOCOUNT ON; " +
+            var zenritoDatabaseCountQuery = "SET NOCOUNT ON; " +
                 "SELECT COUNT(*) FROM master.sys.databases WHERE name LIKE N'zvm_db%'";
 
-            string queryResult = ExecuteSqlQuery(isZenritoDatabaseExists).Trim();
+            string queryResult = ExecuteSqlQuery(zenritoDatabaseCountQuery).Trim();
             s_logger.Info("SQL query result: " + queryResult);
             if (queryResult == "0")
             {
@@ -760,15 +759,15 @@ namespace ObriRo.Accessors
         public string ReadStorageProperties()
         {
             var remotePath = LinuxPath.Combine(c_zenritoDataDirectoryPath, c_storageDirectoryName, c_storagePropertiesFileName);
-            var dllBytes = m_sshConnection.DownloadFile(remotePath);
-            var storagePropertiesXml = Encoding.UTF8.GetString(dllBytes);
+            var storagePropertiesBytes = m_sshConnection.DownloadFile(remotePath);
+            var storagePropertiesXml = Encoding.UTF8.GetString(storagePropertiesBytes);
             return storagePropertiesXml;
         }
 
         public string ReadResolvConf()
         {
-            var dllBytes = m_sshConnection.DownloadFile(c_resolvConfFilePath);
-            var resolvConf = Encoding.UTF8.GetString(dllBytes);
+            var resolvConfBytes = m_sshConnection.DownloadFile(c_resolvConfFilePath);
+            var resolvConf = Encoding.UTF8.GetString(resolvConfBytes);
             return resolvConf;
         }
 
@@ -896,19 +895,19 @@ namespace ObriRo.Accessors
                 throw new DownloadRemoteFileException(fileName);
             }
 
-            var dllBytes = m_sshConnection.DownloadFile($"{tempDirectory}/{fileName}");
+            var fileBytes = m_sshConnection.DownloadFile($"{tempDirectory}/{fileName}");
             // The directory is removed before the length check, so an empty download leaves
             // nothing behind. A failed docker or kubectl copy above throws before cleanup and
             // leaves the directory in place.
             RemoveDirectory(tempDirectory);
 
-            if(dllBytes.Length == 0)
+            if(fileBytes.Length == 0)
             {
                 s_logger.Error($"Failed to download the file {fileName} from Linux server. The file byte array is empty.");
                 throw new DownloadRemoteFileException(fileName);
             }
 
-            return dllBytes;
+            return fileBytes;
         }
 
         private void RemoveDirectory(string tempDirectory)
@@ -1626,7 +1625,7 @@ namespace ObriRo.Accessors
         private bool WaitForPodHaveAssociatedIpAddress(string podName)
         {
             // Displayed when there is no IP address. Workaround to avoid using retry policy to disable handling "status != 0" for other reasons
-            var expectedOutput = "<no value>";
+            var noIpAddressOutput = "<no value>";
 
             // This uses the pod restart timeout, not the container start timeout, with 10 seconds
             // between polls.
@@ -1640,7 +1639,7 @@ namespace ObriRo.Accessors
             {
                 var status = m_sshConnection.RunCommand(commandText, out var output);
 
-                if (status == 0 && output != expectedOutput)
+                if (status == 0 && output != noIpAddressOutput)
                 {
                     return true;
                 }
