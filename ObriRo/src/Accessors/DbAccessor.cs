@@ -53,7 +53,7 @@ namespace ObriRo.Accessors
                         peerSite.SiteIdentifier = reader.GetFieldValue<Guid>(0);
                         peerSite.SiteHostName = reader.IsDBNull(1) ? null : reader.GetFieldValue<string>(1);
                         peerSite.PublicKey = reader.IsDBNull(2) ? null : reader.GetFieldValue<byte[]>(2);
-                        peerSite.ConnectionPort = reader.IsDBNull(3) ? (int?) null : reader.GetFieldValue<int?>(3);
+                        peerSite.ConnectionPort = reader.IsDBNull(3) ? null : reader.GetFieldValue<int?>(3);
                         peerSites.Add(peerSite);
                     }
                 }
@@ -104,7 +104,7 @@ namespace ObriRo.Accessors
         /// Returns one (site name, version) pair per peer site. The location column is selected but
         /// not read.
         /// </summary>
-        public List<(string Ip, Version Version)> GetPeerZvmVersions()
+        public List<(string SiteName, Version Version)> GetPeerZvmVersions()
         {
             var results = new List<(string, Version)>();
             var connection = new SqlConnection(ConnectionString);
@@ -586,16 +586,16 @@ namespace ObriRo.Accessors
             {
                 while (dataReader.Read())
                 {
-                    string temp = (string)dataReader["Type"];
-                    string temp2 = (string)dataReader["LogicalName"];
+                    string fileType = (string)dataReader["Type"];
+                    string logicalName = (string)dataReader["LogicalName"];
 
-                    if (temp == "D")
+                    if (fileType == "D")
                     {
-                        dataFileName = temp2;
+                        dataFileName = logicalName;
                     }
-                    else if (temp == "L")
+                    else if (fileType == "L")
                     {
-                        logFileName = temp2;
+                        logFileName = logicalName;
                     }
                 }
             }

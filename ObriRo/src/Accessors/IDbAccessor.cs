@@ -15,7 +15,7 @@ namespace ObriRo.Accessors
         /// <exception cref="ArgumentException">Thrown when ZvmInformationXml is not in the correct format.</exception>
         (Version, string) GetZvmVersionInformation();
 
-        List<(string Ip, Version Version)> GetPeerZvmVersions();
+        List<(string SiteName, Version Version)> GetPeerZvmVersions();
 
         /// <summary>
         /// Get the VRA binary versions of VRAs that are local, i.e. were installed & upgraded

@@ -60,7 +60,7 @@ namespace ObriRo.Validators.UpgradeValidations
             var peerZvmVersions = m_dbAccessor.GetPeerZvmVersions();
             // Build and revision are ignored, so 9.5.x.y matches and 9.6 or 9.4 does not. Peers
             // are reported by IP.
-            return peerZvmVersions.Where(peer => VersionComparer.CompareVersionIgnoreRevisionAndBuild(peer.Version, new Version(9, 5)) == 0).Select(peer => peer.Ip).ToList();
+            return peerZvmVersions.Where(peer => VersionComparer.CompareVersionIgnoreRevisionAndBuild(peer.Version, new Version(9, 5)) == 0).Select(peer => peer.SiteName).ToList();
         }
     }
 }
