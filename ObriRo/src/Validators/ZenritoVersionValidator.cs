@@ -61,7 +61,7 @@ namespace ObriRo.Validators
         /// </summary>
         public ValidationResult Validate()
         {
-            Version zervtoApplianceVersion;
+            Version zenritoApplianceVersion;
             try
             {
                 // The Windows version is read first. If a later read throws,
@@ -72,7 +72,7 @@ namespace ObriRo.Validators
                 // A default (null) appliance version is allowed here. Further down it is replaced
                 // by the Linux service version so that the mismatch message still has something to
                 // show.
-                zervtoApplianceVersion = m_zenritoRemoteAccessor.GetZvmApplianceVersion();
+                zenritoApplianceVersion = m_zenritoRemoteAccessor.GetZvmApplianceVersion();
             }
             catch (FileNotFoundException ex)
             {
@@ -130,15 +130,15 @@ namespace ObriRo.Validators
 
             // For a reference type, default means null, so this checks whether the appliance
             // reported any version at all.
-            if (zervtoApplianceVersion != default)
+            if (zenritoApplianceVersion != default)
             {
-                s_logger.Info($"Appliance version: {zervtoApplianceVersion}");
+                s_logger.Info($"Appliance version: {zenritoApplianceVersion}");
             }
             else
             {
                 // Without this fallback, a null appliance version would reach the mismatch message
                 // formatter.
-                zervtoApplianceVersion = LinuxZvmServiceVersion;
+                zenritoApplianceVersion = LinuxZvmServiceVersion;
             }
 
             // When upgrade mode is on, VCenter deployments skip the exact-match check entirely.
@@ -160,12 +160,12 @@ namespace ObriRo.Validators
                 s_logger.Info($"Version mismatch, the current version of ZVM service on Linux ({LinuxZvmServiceVersion}) and the version of ZVM on Windows ({WindowsZvmServiceVersion}) do not qualify for migration");
                 // The appliance version, not the Linux service version, fills the target slot in
                 // both mismatch messages.
-                return new ValidationResult(false, GenerateVersionsMismatchMessage(UpgradeModeVersionMismatchMessage, zervtoApplianceVersion, WindowsZvmServiceVersion));
+                return new ValidationResult(false, GenerateVersionsMismatchMessage(UpgradeModeVersionMismatchMessage, zenritoApplianceVersion, WindowsZvmServiceVersion));
             }
             else
             {
                 s_logger.Info($"Version mismatch, the current version of ZVM service on Linux ({LinuxZvmServiceVersion}) is different from the version of ZVM on Windows ({WindowsZvmServiceVersion})");
-                return new ValidationResult(false, GenerateVersionsMismatchMessage(VersionMismatchMessage, zervtoApplianceVersion, WindowsZvmServiceVersion));
+                return new ValidationResult(false, GenerateVersionsMismatchMessage(VersionMismatchMessage, zenritoApplianceVersion, WindowsZvmServiceVersion));
             }
         }
 
@@ -331,8 +331,8 @@ namespace ObriRo.Validators
 
             // This rejects a downgrade: the check fails whenever Linux is older than Windows, with
             // the revision ignored.
-            var ignoreVersion = VersionComparer.CompareVersionIgnoreRevision(linuxZvmServiceVersion, windowsZvmServiceVersion) < 0;
-            return remoteVersionMatch && !blockList && !ignoreVersion;
+            var isDowngrade = VersionComparer.CompareVersionIgnoreRevision(linuxZvmServiceVersion, windowsZvmServiceVersion) < 0;
+            return remoteVersionMatch && !blockList && !isDowngrade;
         }
 
         /// <summary>
