@@ -171,12 +171,12 @@ namespace ObriRo.Managers
             }
 
 
-            var zvmwareVersion = MigrationSettings.LinuxZvmServiceVersion;
+            var linuxZvmServiceVersion = MigrationSettings.LinuxZvmServiceVersion;
             // The uninstall script runs only on cloud platforms, and only when the Linux version
             // is Z10U4 or later with the revision ignored.
             if (MigrationSettings.HypervisorPlatformType == PlatformType.Azure || MigrationSettings.HypervisorPlatformType == PlatformType.AWS)
             {
-                if (VersionComparer.CompareVersionIgnoreRevision(zvmwareVersion, ZvmVersion.Z10U4) >= 0)
+                if (VersionComparer.CompareVersionIgnoreRevision(linuxZvmServiceVersion, ZvmVersion.Z10U4) >= 0)
                 {
                     try
                     {
@@ -557,12 +557,12 @@ namespace ObriRo.Managers
                     // hostname is kept.
                     if (address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork)
                     {
-                        var s = address.ToString();
-                        s_logger.Info("Resolved " + hostName + " to " + s);
+                        var resolvedIpAddress = address.ToString();
+                        s_logger.Info("Resolved " + hostName + " to " + resolvedIpAddress);
                         // This also changes the shared PeerSite object, so the network validation
                         // that runs later connects using this IP address.
-                        peerSite.SiteHostName = s;
-                        peerSiteAddressesToUpdate.Add(new KeyValuePair<Guid, string>(peerSite.SiteIdentifier, s));
+                        peerSite.SiteHostName = resolvedIpAddress;
+                        peerSiteAddressesToUpdate.Add(new KeyValuePair<Guid, string>(peerSite.SiteIdentifier, resolvedIpAddress));
                     }
                     else
                     {
