@@ -139,11 +139,11 @@ namespace ObriRo.Managers
             m_databaseName = StoragePropertiesHelper.GetDatabaseName(m_storagePropertiesXml);
             string userName = StoragePropertiesHelper.GetUserName(m_storagePropertiesXml);
 
-            string downloadsFolderPath = AppContext.BaseDirectory;
+            string executableDirectoryPath = AppContext.BaseDirectory;
             // Timestamp to the second keeps repeated runs from overwriting an earlier backup file
             // in the tool's folder.
             string backupFileName = "ZvmDatabaseBackup_" + DateTime.Now.ToString("yyyy-MM-dd_HH-mm-ss") + ".bak";
-            m_localDatabaseBackupPath = Path.Combine(downloadsFolderPath, backupFileName);
+            m_localDatabaseBackupPath = Path.Combine(executableDirectoryPath, backupFileName);
 
             var localDbAccessor = new LocalDbAccessor(serverHostAddress, m_databaseName, userName, m_databasePassword);
 
@@ -350,7 +350,7 @@ namespace ObriRo.Managers
             {
                 // Scripts run in the order the provider returned them; only the keys are passed,
                 // because the scripts themselves were uploaded in the step before.
-                var orderedKeys = upgradeScripts.Select(tupple => tupple.Item1).ToList();
+                var orderedKeys = upgradeScripts.Select(script => script.Item1).ToList();
                 // The second argument is true when the database is external.
                 m_zenritoRemoteAccessor.ExecuteUpgradeScripts(orderedKeys, !isLocalDB);
             }
@@ -459,7 +459,7 @@ namespace ObriRo.Managers
                 s_logger.Info("LocalDB database is being used");
                 m_storagePropertiesXml = StoragePropertiesHelper.UpdateProviderToSqlServer(m_storagePropertiesXml);
                 m_storagePropertiesXml = StoragePropertiesHelper.UpdateServerHostAddress(m_storagePropertiesXml, c_zenritoInternalDatabaseServerHostAddress);
-                m_storagePropertiesXml = StoragePropertiesHelper.UpdateUserName(m_storagePropertiesXml, "sa");
+                m_storagePropertiesXml = StoragePropertiesHelper.UpdateUserName(m_storagePropertiesXml, ZenritoRemoteAccessor.ZenritoInternalDatabaseUserName);
                 m_storagePropertiesXml = StoragePropertiesHelper.UpdateDatabaseName(m_storagePropertiesXml, c_zenritoInternalDatabaseName);
 
                 m_databasePassword = m_zenritoRemoteAccessor.GetZenritoInternalDatabasePassword();
