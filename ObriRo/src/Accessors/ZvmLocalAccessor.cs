@@ -85,13 +85,13 @@ namespace ObriRo.Accessors
         public byte[] ReadSharedSecret()
         {
             string protectedBase64SharedSecret = File.ReadAllText(GetInstallationFilePath(c_sharedDirectoryName, c_sharedSecretFileName));
-            return DpapiHelper.Uprotect(Convert.FromBase64String(protectedBase64SharedSecret.Trim()));
+            return DpapiHelper.Unprotect(Convert.FromBase64String(protectedBase64SharedSecret.Trim()));
         }
 
         public byte[] ReadDatabaseEncryptionKey()
         {
             byte[] protectedDatabaseEncryptionKey = File.ReadAllBytes(GetInstallationFilePath(c_secretsDirectoryName, c_dbDatFileName));
-            return DpapiHelper.Uprotect(protectedDatabaseEncryptionKey);
+            return DpapiHelper.Unprotect(protectedDatabaseEncryptionKey);
         }
 
         public byte[] ReadZvmCertificateBytes()
@@ -185,7 +185,7 @@ namespace ObriRo.Accessors
         public VCenterConnectionSettings ReadVCenterConnectionSettings()
         {
             VCenterConnectionSettings vCenterConnectionSettings = GetDatabaseAccessor().GetVCenterConnectionSettings();
-            vCenterConnectionSettings.DecryptedPassword = Encoding.Unicode.GetString(DpapiHelper.Uprotect(vCenterConnectionSettings.EncryptedPassword));
+            vCenterConnectionSettings.DecryptedPassword = Encoding.Unicode.GetString(DpapiHelper.Unprotect(vCenterConnectionSettings.EncryptedPassword));
             return vCenterConnectionSettings;
         }
 
@@ -211,7 +211,7 @@ namespace ObriRo.Accessors
         private static string ReadDatabasePassword(string storagePropertiesXml)
         {
             byte[] protectedPassword = Convert.FromBase64String(StoragePropertiesHelper.GetEncryptedPassword(storagePropertiesXml));
-            return Encoding.Unicode.GetString(DpapiHelper.Uprotect(protectedPassword));
+            return Encoding.Unicode.GetString(DpapiHelper.Unprotect(protectedPassword));
         }
 
         private static string GetInstallationFilePath(params string[] relativePathParts)

@@ -4,7 +4,7 @@ namespace ObriRo.Helpers
 {
     public class DpapiHelper
     {
-        public static byte[] Uprotect(byte[] encrypted)
+        public static byte[] Unprotect(byte[] encrypted)
         {
             // LocalMachine scope means any account on the same machine can unprotect this data,
             // but it fails on other machines.
