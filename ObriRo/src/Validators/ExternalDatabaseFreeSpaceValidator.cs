@@ -58,11 +58,11 @@ public class ExternalDatabaseFreeSpaceValidator : IValidator
         // Both reads run in one try, so a failure of either gives the metrics error rather than a
         // crash.
         int databaseSizeInMB;
-        List<(string, long)> nameAndFreeSpacesInBytes;
+        List<(string, long)> nameAndFreeSpacesInMB;
         try
         {
             databaseSizeInMB = m_dbAccessor.GetDatabaseSizeInMB(databaseName);
-            nameAndFreeSpacesInBytes = m_dbAccessor.GetAvailableSpaceOnDisksInMB(databaseName);
+            nameAndFreeSpacesInMB = m_dbAccessor.GetAvailableSpaceOnDisksInMB(databaseName);
         }
         catch (Exception e)
         {
@@ -71,9 +71,9 @@ public class ExternalDatabaseFreeSpaceValidator : IValidator
         }
             
         // The GB figures here divide by 1000, not 1024; for example 5000 MB is logged as 5 GB.
-        s_logger.Info($"External database size: {databaseSizeInMB / 1000f} GB. Number of mounted disks is {nameAndFreeSpacesInBytes.Count}");
+        s_logger.Info($"External database size: {databaseSizeInMB / 1000f} GB. Number of mounted disks is {nameAndFreeSpacesInMB.Count}");
         // The first disk that is too small ends the check. An empty disk list passes.
-        foreach (var (diskName, freeSpaceInMegaBytes) in nameAndFreeSpacesInBytes)
+        foreach (var (diskName, freeSpaceInMegaBytes) in nameAndFreeSpacesInMB)
         {
             s_logger.Info($"Free space on disk {diskName} is {freeSpaceInMegaBytes / 1000f} GB");
             // Requires twice the database size in MB; for example a 3000 MB database needs at

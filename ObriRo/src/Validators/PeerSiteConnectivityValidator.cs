@@ -35,7 +35,7 @@ public class PeerSiteConnectivityValidator : IValidator
 
     public ValidationResult Validate()
     {
-        foreach (var peerSiteAddress in m_peerSites)
+        foreach (var peerSite in m_peerSites)
         {
             byte[] peerSitePublicKey;
             try
@@ -43,22 +43,22 @@ public class PeerSiteConnectivityValidator : IValidator
                 // ConnectionPort is forced with '!'; a site without a port throws here and is
                 // reported as unreachable.
                 peerSitePublicKey =
-                    m_zenritoRemoteAccessor.GetPeerSitePublicKey(peerSiteAddress.SiteHostName,
-                        peerSiteAddress.ConnectionPort!.Value);
+                    m_zenritoRemoteAccessor.GetPeerSitePublicKey(peerSite.SiteHostName,
+                        peerSite.ConnectionPort!.Value);
             }
             catch (Exception e)
             {
                 s_logger.Error(e,
-                    $"Failed to get public key for host address {peerSiteAddress.SiteHostName} and port {peerSiteAddress.ConnectionPort}");
+                    $"Failed to get public key for host address {peerSite.SiteHostName} and port {peerSite.ConnectionPort}");
                 return new ValidationResult(false, ValidationFailedMessage);
             }
 
             // Any byte difference fails the whole check at the first mismatching site; a null
             // stored key throws ArgumentNullException instead.
-            if (!peerSitePublicKey.SequenceEqual(peerSiteAddress.PublicKey))
+            if (!peerSitePublicKey.SequenceEqual(peerSite.PublicKey))
             {
                 s_logger.Info(
-                    $"Peer site validation failed, host address: {peerSiteAddress.SiteHostName} and port {peerSiteAddress.ConnectionPort}");
+                    $"Peer site validation failed, host address: {peerSite.SiteHostName} and port {peerSite.ConnectionPort}");
                 return new ValidationResult(false, ValidationFailedMessage);
             }
         }

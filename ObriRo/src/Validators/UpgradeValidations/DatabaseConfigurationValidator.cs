@@ -45,8 +45,8 @@ namespace ObriRo.Validators.UpgradeValidations
             {
                 // Any failure from here on, including reading the storage properties, is reported
                 // as the generic unexpected-failure message.
-                string storagePropertiesDict = m_zvmLocalAccessor.ReadStoragePropertiesXml();
-                if (StoragePropertiesHelper.IsLocalDB(storagePropertiesDict))
+                string storagePropertiesXml = m_zvmLocalAccessor.ReadStoragePropertiesXml();
+                if (StoragePropertiesHelper.IsLocalDB(storagePropertiesXml))
                 {
                     s_logger.Info("Not External DB, Skipping validation");
                     return new ValidationResult(true);

@@ -40,9 +40,9 @@ namespace ObriRo.Validators.UpgradeValidations
 
             // Unlike the other validators, nothing here is in a try block. Any exception from
             // these reads or checks goes to the caller.
-            string storagePropertiesDict = m_zvmLocalAccessor.ReadStoragePropertiesXml();
+            string storagePropertiesXml = m_zvmLocalAccessor.ReadStoragePropertiesXml();
             // A local database has no permissions to check, so it passes.
-            if (StoragePropertiesHelper.IsLocalDB(storagePropertiesDict))
+            if (StoragePropertiesHelper.IsLocalDB(storagePropertiesXml))
             {
                 return new ValidationResult(true);
             }

@@ -94,10 +94,10 @@ namespace ObriRo.Validators.UpgradeValidations
             var incompatiblePeersNames = new List<string>();
             // Item1 is the VRA version and Item2 the site name. Every peer is logged, not only the
             // incompatible ones.
-            foreach (var vre in peersVraVersions)
+            foreach (var peerVraVersion in peersVraVersions)
             {
-                var versionNumber = vre.Item1;
-                var siteName = vre.Item2;
+                var versionNumber = peerVraVersion.Item1;
+                var siteName = peerVraVersion.Item2;
                 var isNotCompatible = versionNumber < VraVersionsConsts.VraBinVersion_OldestCompatible;
                 s_logger.Info($"Peer VRA version: {versionNumber}, SiteName: {siteName}, IsNotCompatible: {isNotCompatible}");
 
