@@ -181,8 +181,8 @@ namespace ObriRo.Accessors.Aws
             s_logger.Info("Searching for tag: WIN-IP-" + winIp + ", LINUX-IP-" + linuxIp);
             try
             {
-                var task = ec2Client.DescribeImagesAsync(describeImagesRequest).GetAwaiter();
-                var describeImagesResult = task.GetResult();
+                var describeImagesAwaiter = ec2Client.DescribeImagesAsync(describeImagesRequest).GetAwaiter();
+                var describeImagesResult = describeImagesAwaiter.GetResult();
                 var winImagesIds = new List<string>();
                 var linuxImagesIds = new List<string>();
                 foreach (var image in describeImagesResult.Images)
@@ -226,9 +226,9 @@ namespace ObriRo.Accessors.Aws
 
             try
             {
-                var describeInstancesResult = ec2Client.DescribeInstancesAsync(describeInstancesRequest).GetAwaiter();
+                var describeInstancesAwaiter = ec2Client.DescribeInstancesAsync(describeInstancesRequest).GetAwaiter();
                 // Returns null, not empty, if the instance has no private address.
-                return describeInstancesResult.GetResult().Reservations.First().Instances.First().PrivateIpAddress;
+                return describeInstancesAwaiter.GetResult().Reservations.First().Instances.First().PrivateIpAddress;
             }
             catch (Exception e)
             {

@@ -126,13 +126,13 @@ internal class AwsComputeInstances : AwsComputeResource
     /// </summary>
     internal void CancelSpotInstanceRequests(IEnumerable<string> spotInstanceRequestIds)
     {
-        var enumerable = spotInstanceRequestIds.ToList();
-        if (!enumerable.Any())
+        var spotInstanceRequestIdList = spotInstanceRequestIds.ToList();
+        if (!spotInstanceRequestIdList.Any())
         {
             return;
         }
 
-        var request = new CancelSpotInstanceRequestsRequest { SpotInstanceRequestIds = enumerable };
+        var request = new CancelSpotInstanceRequestsRequest { SpotInstanceRequestIds = spotInstanceRequestIdList };
         var response = m_ec2Client.CancelSpotInstanceRequestsAsync(request).Result;
         if (response.HttpStatusCode != System.Net.HttpStatusCode.OK)
         {

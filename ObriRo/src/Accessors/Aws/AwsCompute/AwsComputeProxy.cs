@@ -110,7 +110,7 @@ internal class AwsComputeProxy : IAwsComputeProxy
         {
             s_logger.Info("Started deleting ZASA and ZSATs...");
             var networkInterfaces = new List<string>();
-            var vmIdsStr = new HashSet<string>();
+            var vmIdsToRemove = new HashSet<string>();
             var vmIdsToDisableApiTerminationSet = new HashSet<string>();
 
             foreach (var vmId in vmIds)
@@ -126,7 +126,7 @@ internal class AwsComputeProxy : IAwsComputeProxy
                     s_logger.Info("VM to remove: " + vmId);
 
                     networkInterfaces.AddRange(m_awsComputeInstances.GetAllNetworkInterfacesByVMId(vmId));
-                    vmIdsStr.Add(vmId);
+                    vmIdsToRemove.Add(vmId);
 
                     // Protection is lifted only for ids that are also being removed.
                     var vmIdToDisableApiTermination = vmIdsToDisableApiTermination.FirstOrDefault(v => v == vmId);
@@ -139,9 +139,9 @@ internal class AwsComputeProxy : IAwsComputeProxy
 
             // If every VM was already gone the list is empty; nothing is terminated and the wait
             // returns at once.
-            m_awsComputeInstances.RemoveVms(vmIdsStr.ToList(), vmIdsToDisableApiTerminationSet.ToList());
+            m_awsComputeInstances.RemoveVms(vmIdsToRemove.ToList(), vmIdsToDisableApiTerminationSet.ToList());
 
-            WaitForVmsToBeRemoved(vmIdsStr);
+            WaitForVmsToBeRemoved(vmIdsToRemove);
 
             var succeededToDelete = DeleteNetworkInterfaces(networkInterfaces);
 
@@ -162,7 +162,7 @@ internal class AwsComputeProxy : IAwsComputeProxy
     public bool DeleteSecurityGroups(List<string> securityGroups)
     {
         s_logger.Info($"Deleting {securityGroups.Count} security groups...");
-        var ex = new List<Exception>();
+        var errors = new List<Exception>();
         Parallel.ForEach(securityGroups, securityGroupToDelete =>
         {
             try
@@ -177,13 +177,13 @@ internal class AwsComputeProxy : IAwsComputeProxy
             catch (Exception e)
             {
                 s_logger.Error(e, "Failed to delete security group " + securityGroupToDelete);
-                lock (ex)
+                lock (errors)
                 {
-                    ex.Add(e);
+                    errors.Add(e);
                 }
             }
         });
-        if (ex.Any())
+        if (errors.Any())
         {
             return false;
         }
@@ -250,7 +250,7 @@ internal class AwsComputeProxy : IAwsComputeProxy
     /// Polls until every VM is terminated or the timeout passes; the timeout setting is in minutes
     /// and the interval in seconds.
     /// </summary>
-    private void WaitForVmsToBeRemoved(HashSet<string> vmIdsStr)
+    private void WaitForVmsToBeRemoved(HashSet<string> vmIdsToRemove)
     {
         var tweaks = new AwsTweaks();
         var actionTimeoutTimeSpan = TimeSpan.FromMinutes(tweaks.GetAwsInstanceActionTimeout());
@@ -258,7 +258,7 @@ internal class AwsComputeProxy : IAwsComputeProxy
         var startTime = DateTime.Now;
         while (DateTime.Now - startTime < actionTimeoutTimeSpan)
         {
-            if (m_awsComputeInstances.AreAllVmsRemoved(vmIdsStr.ToList()))
+            if (m_awsComputeInstances.AreAllVmsRemoved(vmIdsToRemove.ToList()))
             {
                 return;
             }
@@ -299,7 +299,7 @@ internal class AwsComputeProxy : IAwsComputeProxy
     /// </summary>
     private bool DeleteNetworkInterfaces(List<string> networkInterfaces)
     {
-        var ex = new List<Exception>();
+        var errors = new List<Exception>();
         foreach (var networkInterfaceId in networkInterfaces.Distinct())
         {
             try
@@ -312,11 +312,11 @@ internal class AwsComputeProxy : IAwsComputeProxy
             catch (Exception e)
             {
                 s_logger.Error("Failed to remove network interface: " + networkInterfaceId, e);
-                ex.Add(e);
+                errors.Add(e);
             }
         }
 
-        if (ex.Any())
+        if (errors.Any())
         {
             return false;
         }
