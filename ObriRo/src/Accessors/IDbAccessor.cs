@@ -28,7 +28,7 @@ namespace ObriRo.Accessors
         /// Get the VRA binary versions of VRAs that are remote, i.e. were pushed by peer ZVMs
         /// </summary>
         /// <returns>List of version ints with peer site identifier</returns>
-        List<(long VraId, string PeerSiteIdentifier)> GetPeersVraVersions();
+        List<(long MinimalVraBinVersion, string SiteName)> GetPeersVraVersions();
         /// <summary>
         /// Returned as a string, unlike the Version values other members return.
         /// </summary>
@@ -51,7 +51,7 @@ namespace ObriRo.Accessors
         /// Each entry pairs a drive letter with its free space in MB, for checking where a backup
         /// of dbName fits.
         /// </summary>
-        List<(string driveLetter, long availableSpaceInMB)> GetAvailableSpaceOnDisksInMB(string dbName);
+        List<(string volumeMountPoint, long availableSpaceInMB)> GetAvailableSpaceOnDisksInMB(string dbName);
 
         void BackupDatabase(string dbName, string backupFilePath);
         IEnumerable<string> GetNamesOfDatabasesOnServer();
