@@ -31,7 +31,7 @@ public static class AnalyticsSender
 
         Send(new PayloadEventModel<MigrationFailedEvent>
         {
-            Name = "MigrationFailed",
+            Name = AnalyticsEventTypes.MIGRATION_FAILED,
             Params = eventParams,
         });
     }
@@ -45,7 +45,7 @@ public static class AnalyticsSender
 
         Send(new PayloadEventModel<MigrationSucceededEvent>
         {
-            Name = "MigrationSucceeded",
+            Name = AnalyticsEventTypes.MIGRATION_SUCCEEDED,
             Params = eventParams,
         });
     }
@@ -61,7 +61,7 @@ public static class AnalyticsSender
 
         Send(new PayloadEventModel<MigrationPartiallySucceededEvent>
         {
-            Name = "MigrationPartiallySucceeded",
+            Name = AnalyticsEventTypes.MIGRATION_PARTIALLY_SUCCEEDED,
             Params = eventParams,
         });
     }
@@ -76,7 +76,7 @@ public static class AnalyticsSender
 
         Send(new PayloadEventModel<MigrationValidationFailedEvent>
         {
-            Name = "MigrationValidationFailed",
+            Name = AnalyticsEventTypes.MIGRATION_VALIDATION_FAILED,
             Params = eventParams,
         });
     }
@@ -90,7 +90,7 @@ public static class AnalyticsSender
 
         Send(new PayloadEventModel<ZvmVersionValidationSucceededEvent>
         {
-            Name = "ZvmVersionValidationSucceeded",
+            Name = AnalyticsEventTypes.ZVM_VERSION_VALIDATION_SUCCEEDED,
             Params = eventParams,
         });
     }
@@ -105,7 +105,7 @@ public static class AnalyticsSender
 
         Send(new PayloadEventModel<MigrationStartedEvent>
         {
-            Name = "MigrationStarted",
+            Name = AnalyticsEventTypes.MIGRATION_STARTED,
             Params = eventParams,
         });
     }
