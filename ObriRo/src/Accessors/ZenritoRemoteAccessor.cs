@@ -254,16 +254,14 @@ namespace ObriRo.Accessors
         public string ReadFlannelNetworkConfiguration()
         {
             var configBytes = m_sshConnection.DownloadFile(c_flannelNetworkConfigurationPath);
-            var configText = Encoding.UTF8.GetString(configBytes);
-            return configText;
+            return Encoding.UTF8.GetString(configBytes);
         }
 
         public string ReadGuiTweaksDefinitions()
         {
             var remotePath = LinuxPath.Combine(c_zenritoDataDirectoryPath, c_guiDirectoryName, c_guiTweaksDefinitionsFileName);
             var tweaksBytes = m_sshConnection.DownloadFile(remotePath);
-            var tweaksDefinitions = Encoding.UTF8.GetString(tweaksBytes);
-            return tweaksDefinitions;
+            return Encoding.UTF8.GetString(tweaksBytes);
         }
 
         public void WriteGuiTweaks(string tweaksFileContent)
@@ -752,23 +750,20 @@ namespace ObriRo.Accessors
             {
                 builder.AddNLog(s_logger.Factory.Configuration);
             });
-            var logger = nLoggerFactory.CreateLogger(className);
-            return logger;
+            return nLoggerFactory.CreateLogger(className);
         }
 
         public string ReadStorageProperties()
         {
             var remotePath = LinuxPath.Combine(c_zenritoDataDirectoryPath, c_storageDirectoryName, c_storagePropertiesFileName);
             var storagePropertiesBytes = m_sshConnection.DownloadFile(remotePath);
-            var storagePropertiesXml = Encoding.UTF8.GetString(storagePropertiesBytes);
-            return storagePropertiesXml;
+            return Encoding.UTF8.GetString(storagePropertiesBytes);
         }
 
         public string ReadResolvConf()
         {
             var resolvConfBytes = m_sshConnection.DownloadFile(c_resolvConfFilePath);
-            var resolvConf = Encoding.UTF8.GetString(resolvConfBytes);
-            return resolvConf;
+            return Encoding.UTF8.GetString(resolvConfBytes);
         }
 
         public bool RestartConfigurationService()

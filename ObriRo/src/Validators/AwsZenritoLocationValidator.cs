@@ -64,8 +64,7 @@ namespace ObriRo.Validators
 
         private bool IsVmExistByIp(string zenritoIpAddress, Amazon.EC2.AmazonEC2Client ec2Client)
         {
-            var isZenritoIpInRegion = m_awsResourceManagerProxy.IsIpInRegion(zenritoIpAddress, ec2Client);
-            return isZenritoIpInRegion;
+            return m_awsResourceManagerProxy.IsIpInRegion(zenritoIpAddress, ec2Client);
         }
     }
 }

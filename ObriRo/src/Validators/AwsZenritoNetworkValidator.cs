@@ -87,8 +87,7 @@ namespace ObriRo.Validators
 
         private string GetInstanceIdByPrivateIp(string instanceIp, Amazon.EC2.AmazonEC2Client ec2Client)
         {
-            var instanceId = m_awsResourceManagerProxy.GetInstanceIdByPrivateIp(instanceIp, ec2Client);
-            return instanceId;
+            return m_awsResourceManagerProxy.GetInstanceIdByPrivateIp(instanceIp, ec2Client);
         }
     }
 }

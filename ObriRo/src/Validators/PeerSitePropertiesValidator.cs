@@ -110,8 +110,7 @@ public class PeerSitePropertiesValidator : IValidator
 
     private static bool IsHostNameAnIPv4Address(string hostName)
     {
-        var result = IPAddressParser.TryParse(hostName);
-        return result != null;
+        return IPAddressParser.TryParse(hostName) != null;
     }
 
     private static bool IsHostNameAnIPv4AddressOrFullyQualifiedDomainName(string hostName)

@@ -149,8 +149,7 @@ namespace ObriRo.Accessors.Aws
                 // Indexing throws when the id is unknown. The catch turns that into a pair of
                 // empty strings.
                 var instance = client.DescribeInstancesAsync(describeInstancesRequest).GetAwaiter().GetResult().Reservations[0].Instances[0];
-                var instanceVpcSubnetDetails = (instance.VpcId, instance.SubnetId);
-                return instanceVpcSubnetDetails;
+                return (instance.VpcId, instance.SubnetId);
             }
             catch (Exception e)
             {

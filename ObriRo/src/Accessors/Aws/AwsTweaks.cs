@@ -84,8 +84,7 @@ namespace ObriRo.Accessors.Aws
         {
             try
             {
-                var value = m_dbAccessor.GetTweakValue(tweakName);
-                return value;
+                return m_dbAccessor.GetTweakValue(tweakName);
             }
             catch (Exception)
             {

@@ -23,12 +23,11 @@ internal class AwsComputeNetworkInterfaces : AwsComputeResource
     {
         try
         {
-            var result = m_ec2Client
+            return m_ec2Client
                 .DescribeNetworkInterfacesAsync(new DescribeNetworkInterfacesRequest
                 {
                     NetworkInterfaceIds = new List<string> { networkInterfaceId }
                 }).Result.NetworkInterfaces.Any();
-            return result;
         }
         catch (AggregateException ae)
         {
