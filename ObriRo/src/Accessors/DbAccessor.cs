@@ -533,8 +533,7 @@ namespace ObriRo.Accessors
         /// <summary>
         /// The logical names must be read from the backup before the RESTORE, because each MOVE
         /// clause names a logical file. MOVE puts the restored files at the new .mdf and .ldf
-        /// paths, so they do not land on the paths recorded in the backup. oldDbName is not used in
-        /// the shown body.
+        /// paths, so they do not land on the paths recorded in the backup. oldDbName is not used.
         /// </summary>
         public void RestoreDatabase(string oldDbName, string newDbName, string backupFilePath, string newMdfFilePath, string newLdfFilePath)
         {
