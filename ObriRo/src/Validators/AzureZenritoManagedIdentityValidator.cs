@@ -78,14 +78,14 @@ public class AzureZenritoManagedIdentityValidator : IValidator
         var armClient = m_azureResourceManagerProxy.CreateArmClient(azEnvironment);
             
         // 3. Get the Zenrito VM NIC with the configured IP, whether its private or public, within the ZCA RG
-        var zcaNic = FindNicWithZenritoIpInZcaRg(zcaVmId, armClient);
+        var zenritoNic = FindNicWithZenritoIpInZcaRg(zcaVmId, armClient);
         // No NIC in the Windows VM's resource group holds the IP, so the other VM is treated as
         // being outside that group.
-        if (zcaNic != null)
+        if (zenritoNic != null)
         {
             // 4. Get the ZCA & Zenrito VM Managed Identities
             var zcaManagedIdentity = m_azureResourceManagerProxy.GetVmManagedIdentity(armClient, new (zcaVmId));
-            var zenritoVmId = zcaNic.Data.VirtualMachineId;
+            var zenritoVmId = zenritoNic.Data.VirtualMachineId;
             var zenritoManagedIdentity = m_azureResourceManagerProxy.GetVmManagedIdentity(armClient, zenritoVmId);
                 
             // Only user-assigned identities are compared; two VMs without any user-assigned
