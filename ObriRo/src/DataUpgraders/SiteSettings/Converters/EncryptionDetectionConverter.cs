@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using NLog;
+using Ixdavan.Zvm.Accessors.ZvmServices.SettingsService;
 using Ixdavan.Zvm.Accessors.ZvmServices.SettingsService.Model;
 using ObriRo.DataUpgraders.SiteSettings.DataObjects;
 
@@ -18,8 +19,8 @@ namespace ObriRo.DataUpgraders.SiteSettings.Converters
             s_logger.Debug($"Called with: {settingsObj}");
             var res = new List<SetSettingItemModel>
                       {
-                          SettingsConverterExtensions.Create("EncryptionDetection", 
-                                                          "EncryptionAnalyzer",
+                          SettingsConverterExtensions.Create(SiteSettingsMapping.EncryptionDetection.SectionName, 
+                                                          SiteSettingsMapping.EncryptionDetection.EncryptionAnalyzer,
                                                           settingsObj.EncryptionAnalyzer),
                       };
             s_logger.Info("Converted: " + res.ListAsString());

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using NLog;
+using Ixdavan.Zvm.Accessors.ZvmServices.SettingsService;
 using Ixdavan.Zvm.Accessors.ZvmServices.SettingsService.Model;
 using ObriRo.DataUpgraders.SiteSettings.DataObjects;
 
@@ -18,15 +19,15 @@ namespace ObriRo.DataUpgraders.SiteSettings.Converters
             s_logger.Debug($"Called with: {settingsObj}");
             var res = new List<SetSettingItemModel>
                       {
-                          SettingsConverterExtensions.Create("LoginBanner", 
-                                     "EnableLoginBanner",
+                          SettingsConverterExtensions.Create(SiteSettingsMapping.LoginBanner.SectionName, 
+                                     SiteSettingsMapping.LoginBanner.EnableLoginBanner,
                                      settingsObj.IsLoginBannerEnabled),
 
                       };
             if (settingsObj.IsLoginBannerEnabled)
             {
-                res.Add(SettingsConverterExtensions.Create("LoginBanner", 
-                               "LoginBannerMessage",
+                res.Add(SettingsConverterExtensions.Create(SiteSettingsMapping.LoginBanner.SectionName, 
+                               SiteSettingsMapping.LoginBanner.LoginBannerMessage,
                                settingsObj.LoginBanner));
             }
             s_logger.Info("Converted: " + res.ListAsString());

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using NLog;
+using Ixdavan.Zvm.Accessors.ZvmServices.SettingsService;
 using Ixdavan.Zvm.Accessors.ZvmServices.SettingsService.Model;
 using ObriRo.Accessors.SiteSettings;
 using ObriRo.DataUpgraders.SiteSettings.DataObjects;
@@ -17,24 +18,24 @@ namespace ObriRo.DataUpgraders.SiteSettings.Converters
             s_logger.Debug($"Called with: {settingsObj}");
             var res = new List<SetSettingItemModel>
             {
-                SettingsConverterExtensions.Create("Email",
-                              "SMTPServerAddress",
+                SettingsConverterExtensions.Create(SiteSettingsMapping.Email.SectionName,
+                              SiteSettingsMapping.Email.SMTPServerAddress,
                               settingsObj.SMTPServerAddress),
                               
-                SettingsConverterExtensions.Create("Email",
-                              "SMTPServerPort",
+                SettingsConverterExtensions.Create(SiteSettingsMapping.Email.SectionName,
+                              SiteSettingsMapping.Email.SMTPServerPort,
                               settingsObj.SMTPServerPort),
                               
-                SettingsConverterExtensions.Create("Email",
-                              "SenderAccount",
+                SettingsConverterExtensions.Create(SiteSettingsMapping.Email.SectionName,
+                              SiteSettingsMapping.Email.SenderAccount,
                               settingsObj.SenderAccount),
                               
-                SettingsConverterExtensions.Create("Email",
-                              "ToAccounts",
+                SettingsConverterExtensions.Create(SiteSettingsMapping.Email.SectionName,
+                              SiteSettingsMapping.Email.ToAccounts,
                               ConvertEmailsToString(settingsObj.ToAccounts)),
                               
-                SettingsConverterExtensions.Create("Email",
-                              "EnableSendingAlerts",
+                SettingsConverterExtensions.Create(SiteSettingsMapping.Email.SectionName,
+                              SiteSettingsMapping.Email.EnableSendingAlerts,
                               settingsObj.EnableSendingAlerts),
             };
              s_logger.Info("Converted: " + res.ListAsString());

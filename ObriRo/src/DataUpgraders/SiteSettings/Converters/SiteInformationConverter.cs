@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using NLog;
+using Ixdavan.Zvm.Accessors.ZvmServices.SettingsService;
 using Ixdavan.Zvm.Accessors.ZvmServices.SettingsService.Model;
 using ObriRo.DataUpgraders.SiteSettings.DataObjects;
 
@@ -17,24 +18,24 @@ namespace ObriRo.DataUpgraders.SiteSettings.Converters
             s_logger.Debug($"Called with: {settingsObj}");
             var res = new List<SetSettingItemModel>
             {
-                SettingsConverterExtensions.Create("SiteInformation",
-                                         "SiteName",
+                SettingsConverterExtensions.Create(SiteSettingsMapping.SiteInformation.SectionName,
+                                         SiteSettingsMapping.SiteInformation.SiteName,
                                          settingsObj.SiteName),
 
-                           SettingsConverterExtensions.Create("SiteInformation",
-                                         "SiteLocation",
+                           SettingsConverterExtensions.Create(SiteSettingsMapping.SiteInformation.SectionName,
+                                         SiteSettingsMapping.SiteInformation.SiteLocation,
                                          settingsObj.Location),
                                          
-                           SettingsConverterExtensions.Create("SiteInformation",
-                                         "ContactName",
+                           SettingsConverterExtensions.Create(SiteSettingsMapping.SiteInformation.SectionName,
+                                         SiteSettingsMapping.SiteInformation.ContactName,
                                          settingsObj.ContactInfo),
 
-                           SettingsConverterExtensions.Create("SiteInformation",
-                                         "ContactEmail",
+                           SettingsConverterExtensions.Create(SiteSettingsMapping.SiteInformation.SectionName,
+                                         SiteSettingsMapping.SiteInformation.ContactEmail,
                                          settingsObj.ContactEmail),
 
-                           SettingsConverterExtensions.Create("SiteInformation",
-                                         "ContactPhone",
+                           SettingsConverterExtensions.Create(SiteSettingsMapping.SiteInformation.SectionName,
+                                         SiteSettingsMapping.SiteInformation.ContactPhone,
                                          settingsObj.ContactPhone),
 
             };

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using NLog;
+using Ixdavan.Zvm.Accessors.ZvmServices.SettingsService;
 using Ixdavan.Zvm.Accessors.ZvmServices.SettingsService.Model;
 using ObriRo.DataUpgraders.SiteSettings.DataObjects;
 
@@ -19,51 +20,51 @@ namespace ObriRo.DataUpgraders.SiteSettings.Converters
             var commitRollbackPolicy = ConvertToCommitOrRollbackPolicy(settingsObj);
             var toRet = new List<SetSettingItemModel>
             {
-                SettingsConverterExtensions.Create("Policies",
-                                   "FailoverMoveCommitPolicy",
+                SettingsConverterExtensions.Create(SiteSettingsMapping.Policies.SectionName,
+                                   SiteSettingsMapping.Policies.FailoverMoveCommitPolicy,
                                    commitRollbackPolicy.FailoverMoveCommitPolicy),
                                    
-                SettingsConverterExtensions.Create("Policies",
-                            "DefaultScriptExecutionTimeoutInSeconds",
+                SettingsConverterExtensions.Create(SiteSettingsMapping.Policies.SectionName,
+                            SiteSettingsMapping.Policies.DefaultScriptExecutionTimeoutInSeconds,
                             settingsObj.DefaultScriptExecutionTimeoutInSeconds),
                             
-                SettingsConverterExtensions.Create("Policies",
-                            "ReplicationPauseTimeInMinutes",
+                SettingsConverterExtensions.Create(SiteSettingsMapping.Policies.SectionName,
+                            SiteSettingsMapping.Policies.ReplicationPauseTimeInMinutes,
                             settingsObj.ReplicationPauseTimeInMinutes),
 
-                SettingsConverterExtensions.Create("Policies",
-                            "ReplicationOfToSelfEnabled",
+                SettingsConverterExtensions.Create(SiteSettingsMapping.Policies.SectionName,
+                            SiteSettingsMapping.Policies.ReplicationOfToSelfEnabled,
                             settingsObj.ReplicationOfToSelfEnabled),
                             
-                SettingsConverterExtensions.Create("Policies",
-                            "KeepVmUuid",
+                SettingsConverterExtensions.Create(SiteSettingsMapping.Policies.SectionName,
+                            SiteSettingsMapping.Policies.KeepVmUuid,
                             settingsObj.KeepVmUuid),
                             
-                SettingsConverterExtensions.Create("Policies",
-                            "KeepInstanceUuid",
+                SettingsConverterExtensions.Create(SiteSettingsMapping.Policies.SectionName,
+                            SiteSettingsMapping.Policies.KeepInstanceUuid,
                             settingsObj.KeepInstanceUuid),
                             
-                SettingsConverterExtensions.Create("Policies",
-                            "CopyVmTagsToRecoverVm",
+                SettingsConverterExtensions.Create(SiteSettingsMapping.Policies.SectionName,
+                            SiteSettingsMapping.Policies.CopyVmTagsToRecoverVm,
                             settingsObj.CopyVmTagsToRecoverVm),
 
-                SettingsConverterExtensions.Create("Policies",
-                            "AllowSdrsForVras",
+                SettingsConverterExtensions.Create(SiteSettingsMapping.Policies.SectionName,
+                            SiteSettingsMapping.Policies.AllowSdrsForVras,
                             settingsObj.AllowSdrsForVras),
             };
 
             // With policy None, neither timeout entry is written.
             if (commitRollbackPolicy.FailoverMoveCommitPolicy == MoveNextAction.Commit)
             {
-                toRet.Add(SettingsConverterExtensions.Create("Policies", 
-                                 "DefaultCommitTimeoutInMinutes",
+                toRet.Add(SettingsConverterExtensions.Create(SiteSettingsMapping.Policies.SectionName, 
+                                 SiteSettingsMapping.Policies.DefaultCommitTimeoutInMinutes,
                                  commitRollbackPolicy.DefaultCommitTimeoutInMinutes));
                  
             }
             else if (commitRollbackPolicy.FailoverMoveCommitPolicy == MoveNextAction.Rollback)
             {
-                toRet.Add(SettingsConverterExtensions.Create("Policies",
-                                 "DefaultRollbackTimeoutInMinutes", commitRollbackPolicy.DefaultRollbackTimeoutInMinutes));
+                toRet.Add(SettingsConverterExtensions.Create(SiteSettingsMapping.Policies.SectionName,
+                                 SiteSettingsMapping.Policies.DefaultRollbackTimeoutInMinutes, commitRollbackPolicy.DefaultRollbackTimeoutInMinutes));
                   
             }
             s_logger.Info("Converted: " + toRet.ListAsString());

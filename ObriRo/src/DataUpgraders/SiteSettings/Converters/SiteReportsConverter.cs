@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using NLog;
+using Ixdavan.Zvm.Accessors.ZvmServices.SettingsService;
 using Ixdavan.Zvm.Accessors.ZvmServices.SettingsService.Model;
 using ObriRo.Accessors.SiteSettings;
 
@@ -17,8 +18,8 @@ namespace ObriRo.DataUpgraders.SiteSettings.Converters
             s_logger.Debug($"Called with: {settingsObj}");
             var commonReports = new List<SetSettingItemModel> 
                                 {
-                                SettingsConverterExtensions.Create("Reports",
-                                              "ReportsSamplingRate",
+                                SettingsConverterExtensions.Create(SiteSettingsMapping.Reports.SectionName,
+                                              SiteSettingsMapping.Reports.ReportsSamplingRate,
                                               settingsObj.Resolution),
                                 };
             // Daily sampling writes a minute offset as "hh:mm", for example 750 minutes as
@@ -27,15 +28,15 @@ namespace ObriRo.DataUpgraders.SiteSettings.Converters
             {
                 var ts = TimeSpan.FromMinutes(settingsObj.TimeOfDayInMinutes);
                 var timeString = ts.ToString(@"hh\:mm");
-                commonReports.Add(SettingsConverterExtensions.Create("Reports",
-                                            "ReportsSamplingTimeDaily",
+                commonReports.Add(SettingsConverterExtensions.Create(SiteSettingsMapping.Reports.SectionName,
+                                            SiteSettingsMapping.Reports.ReportsSamplingTimeDaily,
                                             timeString));
 
             }
             else
             {
-                commonReports.Add(SettingsConverterExtensions.Create("Reports",
-                                            "ReportsSamplingTimeHourly",
+                commonReports.Add(SettingsConverterExtensions.Create(SiteSettingsMapping.Reports.SectionName,
+                                            SiteSettingsMapping.Reports.ReportsSamplingTimeHourly,
                                             settingsObj.TimeOfDayInMinutes));
 
             }

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using NLog;
+using Ixdavan.Zvm.Accessors.ZvmServices.SettingsService;
 using Ixdavan.Zvm.Accessors.ZvmServices.SettingsService.Model;
 using ObriRo.DataUpgraders.SiteSettings.DataObjects;
 
@@ -23,27 +24,27 @@ namespace ObriRo.DataUpgraders.SiteSettings.Converters
 
             var res = new List<SetSettingItemModel>
                       {
-                          SettingsConverterExtensions.Create("Throttling",
-                                     "MaxBandwidthEnabled",
+                          SettingsConverterExtensions.Create(SiteSettingsMapping.Throttling.SectionName,
+                                     SiteSettingsMapping.Throttling.MaxBandwidthEnabled,
                                      settingsObj.MaxBandwidthEnabled),
                                      
-                          SettingsConverterExtensions.Create("Throttling",
-                                      "TimeBasedBandwidthEnabled",
+                          SettingsConverterExtensions.Create(SiteSettingsMapping.Throttling.SectionName,
+                                      SiteSettingsMapping.Throttling.TimeBasedBandwidthEnabled,
                                       settingsObj.TimeBasedBandwidthEnabled),
 
-                          SettingsConverterExtensions.Create("Throttling",
-                                      "BandwidthRegulationEnabled",
+                          SettingsConverterExtensions.Create(SiteSettingsMapping.Throttling.SectionName,
+                                      SiteSettingsMapping.Throttling.BandwidthRegulationEnabled,
                                       settingsObj.BandwidthRegulationEnabled),
                                       
-                          SettingsConverterExtensions.Create("Throttling",
-                                      "IoThrottlingEnabled",
+                          SettingsConverterExtensions.Create(SiteSettingsMapping.Throttling.SectionName,
+                                      SiteSettingsMapping.Throttling.IoThrottlingEnabled,
                                       settingsObj.IoThrottlingEnabled)
 
                       };
             if (settingsObj.MaxBandwidthEnabled)
             {
-                res.Add(SettingsConverterExtensions.Create("Throttling",
-                                "MaxBandwidthInMBps",
+                res.Add(SettingsConverterExtensions.Create(SiteSettingsMapping.Throttling.SectionName,
+                                SiteSettingsMapping.Throttling.MaxBandwidthInMBps,
                                 settingsObj.MaxBandwidthInMBps));
 
             }
@@ -51,31 +52,31 @@ namespace ObriRo.DataUpgraders.SiteSettings.Converters
             // time-based maximum also needs its own flag.
             if (settingsObj.TimeBasedBandwidthEnabled)
             {
-                res.Add(SettingsConverterExtensions.Create("Throttling",
-                                "TimeBasedMaxBandwidthEnabled",
+                res.Add(SettingsConverterExtensions.Create(SiteSettingsMapping.Throttling.SectionName,
+                                SiteSettingsMapping.Throttling.TimeBasedMaxBandwidthEnabled,
                                 settingsObj.TimeBasedMaxBandwidthEnabled));
-                res.Add(SettingsConverterExtensions.Create("Throttling",
-                                "TimeBasedBandwidthStartTime",
+                res.Add(SettingsConverterExtensions.Create(SiteSettingsMapping.Throttling.SectionName,
+                                SiteSettingsMapping.Throttling.TimeBasedBandwidthStartTime,
                                 startTime));
-                res.Add(SettingsConverterExtensions.Create("Throttling",
-                                "TimeBasedBandwidthEndTime",
+                res.Add(SettingsConverterExtensions.Create(SiteSettingsMapping.Throttling.SectionName,
+                                SiteSettingsMapping.Throttling.TimeBasedBandwidthEndTime,
                                 endTime));
 
                 if (settingsObj.TimeBasedMaxBandwidthEnabled)
                 {
-                    res.Add(SettingsConverterExtensions.Create("Throttling",
-                                 "TimeBasedMaxBandwidthInMBps",
+                    res.Add(SettingsConverterExtensions.Create(SiteSettingsMapping.Throttling.SectionName,
+                                 SiteSettingsMapping.Throttling.TimeBasedMaxBandwidthInMBps,
                                  settingsObj.TimeBasedMaxBandwidthInMBps));
                 }
 
             }
             if(settingsObj.IoThrottlingEnabled)
             {
-                res.Add(SettingsConverterExtensions.Create("Throttling",
-                                 "BadIoLatencyVMInMs",
+                res.Add(SettingsConverterExtensions.Create(SiteSettingsMapping.Throttling.SectionName,
+                                 SiteSettingsMapping.Throttling.BadIoLatencyVMInMs,
                                  settingsObj.BadIoLatencyVMInMs));
-                res.Add(SettingsConverterExtensions.Create("Throttling",
-                                 "DurationInMs",
+                res.Add(SettingsConverterExtensions.Create(SiteSettingsMapping.Throttling.SectionName,
+                                 SiteSettingsMapping.Throttling.DurationInMs,
                                  settingsObj.DurationInMs));
             }
             s_logger.Info("Converted: " + res.ListAsString());

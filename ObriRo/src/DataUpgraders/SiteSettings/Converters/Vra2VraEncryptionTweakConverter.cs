@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using NLog;
+using Ixdavan.Zvm.Accessors.ZvmServices.SettingsService;
 using Ixdavan.Zvm.Accessors.ZvmServices.SettingsService.Model;
 
 namespace ObriRo.DataUpgraders.SiteSettings.Converters
@@ -17,8 +18,8 @@ namespace ObriRo.DataUpgraders.SiteSettings.Converters
             var res =  new List<SetSettingItemModel>
                        {
                            SettingsConverterExtensions.Create(
-                                                           "Policies",
-                                                           "Vra2VraEncryptionEnabled",
+                                                           SiteSettingsMapping.Policies.SectionName,
+                                                           SiteSettingsMapping.Policies.Vra2VraEncryptionEnabled,
                                                            settingsObj)
                        };
             s_logger.Info("Converted: " + res.ListAsString());

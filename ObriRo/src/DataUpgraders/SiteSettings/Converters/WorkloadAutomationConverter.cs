@@ -1,5 +1,6 @@
 using NLog;
 using ObriRo.DataUpgraders.SiteSettings.DataObjects;
+using Ixdavan.Zvm.Accessors.ZvmServices.SettingsService;
 using Ixdavan.Zvm.Accessors.ZvmServices.SettingsService.Model;
 
 namespace ObriRo.DataUpgraders.SiteSettings.Converters;
@@ -17,12 +18,12 @@ class WorkloadAutomationConverter : ISettingsConverter<WorkloadAutomationSetting
 
         var res = new List<SetSettingItemModel>
         {
-            "WorkloadAutomation".Create("AutoPopulateVraPostInstallation", settingsObj.AutoPopulateVraPostInstallation),
-            "WorkloadAutomation".Create("AutoPopulateVraPostExitMaintenanceMode", settingsObj.AutoPopulateVraPostExitMaintenanceMode),
-            "WorkloadAutomation".Create("EnableVraAutoEvacuation", settingsObj.EnableVraAutoEvacuateOnHostEnterMaintenanceMode),
-            "WorkloadAutomation".Create("EnableVraAutoInstallation", settingsObj.AllowAutoVraInstallHostAddedToCluster),
-            "WorkloadAutomation".Create("EnableVraRemoval", settingsObj.AllowAutoVraUninstallHostRemovedFromInventory),
-            "WorkloadAutomation".Create("EnableVMsAutoProtection", settingsObj.IsAutoProtectVmEnabled),
+            SiteSettingsMapping.WorkloadAutomation.SectionName.Create(SiteSettingsMapping.WorkloadAutomation.AutoPopulateVraPostInstallation, settingsObj.AutoPopulateVraPostInstallation),
+            SiteSettingsMapping.WorkloadAutomation.SectionName.Create(SiteSettingsMapping.WorkloadAutomation.AutoPopulateVraPostExitMaintenanceMode, settingsObj.AutoPopulateVraPostExitMaintenanceMode),
+            SiteSettingsMapping.WorkloadAutomation.SectionName.Create(SiteSettingsMapping.WorkloadAutomation.EnableVraAutoEvacuation, settingsObj.EnableVraAutoEvacuateOnHostEnterMaintenanceMode),
+            SiteSettingsMapping.WorkloadAutomation.SectionName.Create(SiteSettingsMapping.WorkloadAutomation.EnableVraAutoInstallation, settingsObj.AllowAutoVraInstallHostAddedToCluster),
+            SiteSettingsMapping.WorkloadAutomation.SectionName.Create(SiteSettingsMapping.WorkloadAutomation.EnableVraRemoval, settingsObj.AllowAutoVraUninstallHostRemovedFromInventory),
+            SiteSettingsMapping.WorkloadAutomation.SectionName.Create(SiteSettingsMapping.WorkloadAutomation.EnableVMsAutoProtection, settingsObj.IsAutoProtectVmEnabled),
         };
         // Logged at Info so the exact converted values appear in the migration log even when Debug
         // output is off.
