@@ -582,7 +582,7 @@ namespace ObriRo.Accessors
         private bool WaitForDatabaseConnectivity(string containerInstanceName)
         {
             string executionSuccessfulQuery = $"SET NOCOUNT ON; SELECT 1";
-            TimeSpan timeOut = TimeSpan.FromSeconds((double)Tweaks.ContainerInstanceStartTimeoutInSeconds);
+            TimeSpan timeOut = TimeSpan.FromSeconds(Tweaks.ContainerInstanceStartTimeoutInSeconds);
 
             Stopwatch stopwatch = new Stopwatch();
             stopwatch.Start();
@@ -1528,7 +1528,7 @@ namespace ObriRo.Accessors
         public bool WaitForKubernetesConnectivity()
         {
             var kubernetesTimeout = Tweaks.KubernetesConnectivityTimeoutInSeconds;
-            TimeSpan timeOut = TimeSpan.FromSeconds((double)kubernetesTimeout);
+            TimeSpan timeOut = TimeSpan.FromSeconds(kubernetesTimeout);
 
             Stopwatch stopwatch = new Stopwatch();
             stopwatch.Start();
@@ -1587,7 +1587,7 @@ namespace ObriRo.Accessors
         {
             // It's not enough checking pod or container status, so a command is executed inside the pod.
             int waitCommandSuccessStatus = 0;
-            TimeSpan startTimeout = TimeSpan.FromSeconds((double)Tweaks.ContainerInstanceStartTimeoutInSeconds);
+            TimeSpan startTimeout = TimeSpan.FromSeconds(Tweaks.ContainerInstanceStartTimeoutInSeconds);
             var waitCommand = $"/snap/bin/microk8s kubectl exec {podName} -- echo Hello";
 
             Stopwatch stopWatch = new Stopwatch();
