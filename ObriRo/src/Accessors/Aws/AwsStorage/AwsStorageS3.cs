@@ -66,8 +66,8 @@ namespace ObriRo.Accessors.Aws.AwsStorage
 
                     ListObjectsResponse res = m_s3Client.ListObjectsAsync(listRequest).Result;
 
-                    var cur = res.S3Objects.Select(s3Object => StorageObject.CreateAsFile(s3Object.Key, s3Object.Size ?? 0, s3Object.LastModified ?? DateTime.MinValue)).ToList();
-                    objects.AddRange(cur);
+                    var pageObjects = res.S3Objects.Select(s3Object => StorageObject.CreateAsFile(s3Object.Key, s3Object.Size ?? 0, s3Object.LastModified ?? DateTime.MinValue)).ToList();
+                    objects.AddRange(pageObjects);
 
                     truncated = res.IsTruncated ?? false;
                     // S3 returns NextMarker only when a delimiter is set; without one the SDK
