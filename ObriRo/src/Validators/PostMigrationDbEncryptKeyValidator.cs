@@ -37,12 +37,12 @@ public class PostMigrationDbEncryptKeyValidator : IValidator
             var encKey = m_zvmLocalAccessor.ReadDatabaseEncryptionKey();
 
             using var sha256 = SHA256.Create();
-            var encKeyHashByLocalFileLocal = sha256.ComputeHash(encKey);
+            var encKeyHashByLocalFile = sha256.ComputeHash(encKey);
 
 
             var encKeyHashInMigratedVM = m_zenritoRemoteAccessor.GetDatabaseEncryptionKeyHash();
 
-            if (!encKeyHashByLocalFileLocal.SequenceEqual(encKeyHashInMigratedVM))
+            if (!encKeyHashByLocalFile.SequenceEqual(encKeyHashInMigratedVM))
             {
                 s_logger.Info("Post-migration database encryption key validation failed, expected encryption key does not match migrated");
                 // No message is returned on failure; the reason appears only in the log.
