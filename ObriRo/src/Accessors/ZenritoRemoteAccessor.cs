@@ -79,7 +79,7 @@ namespace ObriRo.Accessors
 
         private const string c_zenritoValuesYamlPath = "/opt/ixdavan/zvr/k8s/helm/zvm/values.yaml";
 
-        private const string c_uninstallInitializationService = "/home/zadmin/UninstallInstallationService.bash";
+        private const string c_uninstallInstallationServiceScriptPath = "/home/zadmin/UninstallInstallationService.bash";
 
         private const string c_zenritoDbSecretName = "zvm-db-secret";
         private const string c_zenritoDbSecretPasswordKey = "SA_PASSWORD";
@@ -1425,16 +1425,16 @@ namespace ObriRo.Accessors
             var fileBytes = new BinaryReader(fileStream).ReadBytes((int)fileStream.Length);
 
             s_logger.Info("Uploading the uninstall installation service script");
-            UploadFile(fileBytes, c_uninstallInitializationService);
+            UploadFile(fileBytes, c_uninstallInstallationServiceScriptPath);
 
-            var chModCommand = $"sudo chmod +x {c_uninstallInitializationService}";
+            var chModCommand = $"sudo chmod +x {c_uninstallInstallationServiceScriptPath}";
             s_logger.Info("Changing permissions for the uninstall installation service script");
             if (m_sshConnection.RunCommand(chModCommand, out var output) != 0)
             {
                 throw new RemoteCommandException("Unable to change permissions for uninstall installation service script: " + output);
             }
 
-            var command = c_uninstallInitializationService;
+            var command = c_uninstallInstallationServiceScriptPath;
             s_logger.Info("Executing the uninstall installation service script");
             if (m_sshConnection.RunCommand(command, out var scriptOutput) != 0)
             {
