@@ -115,8 +115,8 @@ public static class AnalyticsSender
     /// </summary>
     public static void SetBaseParameters(Guid? siteId, bool? isDbLocal)
     {
-        m_siteId = siteId;
-        m_isDatabaseLocal = isDbLocal;
+        s_siteId = siteId;
+        s_isDatabaseLocal = isDbLocal;
     }
     
     /// <summary>
@@ -132,7 +132,7 @@ public static class AnalyticsSender
             {
                 byte[] bytes = Encoding.ASCII.GetBytes(licenseKey);
                 byte[] hash = sha256.ComputeHash(bytes);
-                m_licenseHash = Convert.ToBase64String(hash);
+                s_licenseHash = Convert.ToBase64String(hash);
             }
         }
         catch (Exception e)
@@ -143,18 +143,18 @@ public static class AnalyticsSender
 
     public static void SetMigrationToolVersion(string version)
     {
-        m_migrationToolVersion = version;
+        s_migrationToolVersion = version;
     }
 
-    private static Guid m_executionId = Guid.NewGuid();
+    private static Guid s_executionId = Guid.NewGuid();
     /// <summary>
     /// Event ids start at 1, since the counter is incremented before each use.
     /// </summary>
-    private static int m_eventId = 0;
-    private static Guid? m_siteId = null;
-    private static string? m_licenseHash = null;
-    private static bool? m_isDatabaseLocal = null;
-    private static string? m_migrationToolVersion = null;
+    private static int s_eventId = 0;
+    private static Guid? s_siteId = null;
+    private static string? s_licenseHash = null;
+    private static bool? s_isDatabaseLocal = null;
+    private static string? s_migrationToolVersion = null;
     private static readonly Logger s_logger = LogManager.GetCurrentClassLogger();
 
     private static void Send<T>(PayloadEventModel<T> payloadEvent) where T : AnalitycsEvent, new()
@@ -169,20 +169,20 @@ public static class AnalyticsSender
         payloadEvent.Params ??= new T();
         
         // The increment is not atomic, so concurrent senders may produce duplicate or skipped ids.
-        payloadEvent.Params.EventId = ++m_eventId;
+        payloadEvent.Params.EventId = ++s_eventId;
         payloadEvent.Params.EventTime = new DateTimeOffset(DateTime.Now);
-        payloadEvent.Params.ExecutionId = m_executionId;
-        payloadEvent.Params.SiteId = m_siteId;
-        payloadEvent.Params.LicenseHash = m_licenseHash;
-        payloadEvent.Params.IsDatabaseLocal = m_isDatabaseLocal;
-        payloadEvent.Params.MigrationToolVersion = m_migrationToolVersion;
+        payloadEvent.Params.ExecutionId = s_executionId;
+        payloadEvent.Params.SiteId = s_siteId;
+        payloadEvent.Params.LicenseHash = s_licenseHash;
+        payloadEvent.Params.IsDatabaseLocal = s_isDatabaseLocal;
+        payloadEvent.Params.MigrationToolVersion = s_migrationToolVersion;
         // Common fields are stamped just before sending, so any Set* call affects only events sent
         // afterwards.
         payloadEvent.Params.PlatformType = MigrationSettings.HypervisorPlatformType.ToString();
 
         var payload = new PayloadModel<T>
         {
-            ClientId = m_executionId.ToString(),
+            ClientId = s_executionId.ToString(),
             Events = [payloadEvent],
         };
 
