@@ -27,7 +27,7 @@ namespace ObriRo.Accessors
         /// <summary>
         /// Get the VRA binary versions of VRAs that are remote, i.e. were pushed by peer ZVMs
         /// </summary>
-        /// <returns>List of version ints with peer site identifier</returns>
+        /// <returns>List of version ints with peer site name</returns>
         List<(long MinimalVraBinVersion, string SiteName)> GetPeersVraVersions();
         /// <summary>
         /// Returned as a string, unlike the Version values other members return.
